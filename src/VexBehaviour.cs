@@ -19,7 +19,7 @@ namespace Illagers
     ///   E3  这一下 = Attack：Model_Attack 两段扫刀 + 节拍对齐扫掠结算 + 出剑咬手 +
     ///       搅剑音 + 剑花；动画与挥击节拍是同一组秒数，不存在「动画完了伤害还没落地」。
     ///   E4  自损：出生起算，满 20s 后每 1s 一跳，最多 5 跳，
-    ///       每跳扣 ⌈MaxHealth/5⌉ = 3，本体绕过抗性；扣到 0 或第 25s 硬上限 → 死亡。
+    ///       每跳扣 SelfDamagePerSecond × SelfDamageInterval = 3，本体绕过抗性；扣到 0 或第 25s 硬上限 → 死亡。
     ///
     /// --- 曾经错误的版本（满血溢出）---
     ///
@@ -56,7 +56,7 @@ namespace Illagers
         // ------------------------------------------------------------ 寿命 / 自损
         private const float SelfDamageResistClearSeconds = 0.1f;
 
-        // 与 VexTuning.LifeSeconds / SelfDamageTicks.First 对齐；GameObject 池化复用时也一样，
+        // 与 VexTuning.LifetimeSeconds / SelfDamageGraceSeconds 对齐；GameObject 池化复用时也一样，
         // 所以用「上次 OnEnable 的 Time.time」算寿命，而不是对象创建时的时间戳。
         private int _spawnGeneration;
         private float _bornAt;
@@ -216,10 +216,10 @@ namespace Illagers
             }
         }
         /// <summary>
-        /// With a LifeSeconds of 25 and a first tick at 20, this gives floor(5) = 5 ticks. It is
-        /// clamped to 0 if the first tick falls after the lifetime.
+        /// With a LifetimeSeconds of 25, a grace of 20 and a 1s interval, this gives floor(5) = 5 ticks. It is
+        /// clamped to 0 if the grace runs past the lifetime.
         /// </summary>
-        private static int MaxSelfDamageTicks => Mathf.Max(0, Mathf.FloorToInt(VexTuning.LifeSeconds - VexTuning.SelfDamageFirstSecond));
+        private static int MaxSelfDamageTicks => Mathf.Max(0, Mathf.FloorToInt((VexTuning.LifetimeSeconds - VexTuning.SelfDamageGraceSeconds) / VexTuning.SelfDamageInterval));
 
         // ---------------------------------------------------------------- Unity 生命周期
 
@@ -481,16 +481,16 @@ namespace Illagers
             // 被玩家或机关提前击杀 → 原版死亡流程已经接管；后续不补刷任何跳。
             if (_health.dead || _health.healthCurrent <= 0)
             {
-                // The 0.05s margin only chooses the log reason. A death just before LifeSeconds
+                // The 0.05s margin only chooses the log reason. A death just before LifetimeSeconds
                 // still counts as a lifetime death rather than an early kill.
-                FinishOnce(now - _bornAt < VexTuning.LifeSeconds - 0.05f ? "提前击杀（血量 ≤ 0）" : "寿命截止（自损致死）");
+                FinishOnce(now - _bornAt < VexTuning.LifetimeSeconds - 0.05f ? "提前击杀（血量 ≤ 0）" : "寿命截止（自损致死）");
                 return;
             }
 
             float age = Mathf.Max(0f, now - _bornAt);
 
             // 基于寿命重算「已到期跳数」并补刷 —— 状态机被中断也不会丢跳（治理第 7 条）。
-            int due = Mathf.FloorToInt((age - VexTuning.SelfDamageFirstSecond) / VexTuning.SelfDamageInterval);
+            int due = Mathf.FloorToInt((age - VexTuning.SelfDamageGraceSeconds) / VexTuning.SelfDamageInterval);
             if (due < 0) due = 0;
             int max = MaxSelfDamageTicks;
             if (due > max) due = max;
@@ -505,7 +505,7 @@ namespace Illagers
 
                 if (_health.healthCurrent <= 0)
                 {
-                    FinishOnce(age < VexTuning.LifeSeconds - 0.05f
+                    FinishOnce(age < VexTuning.LifetimeSeconds - 0.05f
                         ? "提前击杀（自损 + 外部伤害）" : "寿命截止（自损致死）");
                     return;
                 }
@@ -514,7 +514,7 @@ namespace Illagers
             // The hard cap kills even if the ticks have not emptied health, for example after a
             // tick was rounded down. FinishOnce runs first, so an earlier reason is kept, and
             // ForceLifetimeKill fires at most once per spawn.
-            if (age >= VexTuning.LifeSeconds)
+            if (age >= VexTuning.LifetimeSeconds)
             {
                 FinishOnce("寿命截止（25s 硬上限）");
                 ForceLifetimeKill();
@@ -523,8 +523,8 @@ namespace Illagers
 
         private void ApplySelfDamageTick(int index)
         {
-            // VexTuning.SelfDamagePerTick 已经从 MaxHealth/5 派生，直接取。
-            int damage = Mathf.Max(1, Mathf.RoundToInt(VexTuning.SelfDamagePerTick));
+            // 每跳 = VexTuning.SelfDamagePerSecond × SelfDamageInterval（默认 3 × 1s = 3）。
+            int damage = Mathf.Max(1, Mathf.RoundToInt(VexTuning.SelfDamagePerSecond * VexTuning.SelfDamageInterval));
             ApplyDamageIgnoringResistance(damage, $"自损第 {index}/{MaxSelfDamageTicks} 跳");
         }
 
@@ -575,7 +575,7 @@ namespace Illagers
 
             _bornAt = now;                                        // 出生时点以 EnemyParent.Spawned 为准
             _bornConfirmed = true;
-            Plugin.Debug($"[Vex] 出生确认：寿命 {VexTuning.LifeSeconds:F0}s 从 {_bornAt:F2} 起算（代次 {_spawnGeneration}）");
+            Plugin.Debug($"[Vex] 出生确认：寿命 {VexTuning.LifetimeSeconds:F0}s 从 {_bornAt:F2} 起算（代次 {_spawnGeneration}）");
         }
         /// <summary>
         /// E2_HoverNudge：原版 XZ 左右晃的一半出力。

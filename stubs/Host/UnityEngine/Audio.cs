@@ -1,0 +1,98 @@
+// Stand-in for Unity's audio: AudioClip, AudioSource (records what it played; isPlaying while the clip lasts), AudioListener, AudioLowPassFilter, AudioMixerGroup.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum AudioRolloffMode { Logarithmic = 0, Linear = 1, Custom = 2 }
+
+    public class AudioClip : Object
+    {
+        public float length { get; private set; }
+        public int samples { get; private set; }
+        public int channels { get; private set; }
+        public int frequency { get; private set; }
+        public AudioClip(string name, float length, int frequency = 44100, int channels = 1) // stand-in-only
+        {
+            this.name = name; this.length = length; this.frequency = frequency; this.channels = channels;
+            samples = (int)Math.Round(length * frequency);
+        }
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
+            => new AudioClip(name, frequency > 0 ? (float)lengthSamples / frequency : 0f, frequency, channels) { samples = lengthSamples };
+    }
+
+    public class AudioSource : Behaviour
+    {
+        public AudioClip clip;
+        public float volume = 1f, pitch = 1f, spatialBlend, minDistance = 1f, maxDistance = 500f, dopplerLevel = 1f, spread, panStereo, reverbZoneMix = 1f;
+        public bool loop, playOnAwake = true, mute, bypassEffects, bypassListenerEffects, bypassReverbZones, spatialize;
+        public int priority = 128;
+        public AudioRolloffMode rolloffMode;
+        public Audio.AudioMixerGroup outputAudioMixerGroup;
+
+        // Stand-in-only: the clips this source played (Play and PlayOneShot), and those of every source.
+        [NonSerialized] public readonly List<AudioClip> played = new List<AudioClip>();
+        public static readonly List<AudioClip> allPlayed = new List<AudioClip>();
+
+        [NonSerialized] AudioClip playing;
+        [NonSerialized] double startedAt, oneShotsEndAt = double.NegativeInfinity;
+        double Length(AudioClip c) => c.length / Math.Max(0.01f, Math.Abs(pitch));
+
+        public bool isPlaying => (playing != null && (loop || Time.timeAsDouble - startedAt < Length(playing))) || Time.timeAsDouble < oneShotsEndAt;
+        public float time
+        {
+            get => playing == null ? 0f : (float)(Time.timeAsDouble - startedAt) * Math.Abs(pitch) % Math.Max(playing.length, 1e-6f);
+            set => startedAt = Time.timeAsDouble - value / Math.Max(0.01f, Math.Abs(pitch));
+        }
+
+        void Record(AudioClip c) { played.Add(c); allPlayed.Add(c); }
+        public void Play()
+        {
+            if (clip == null) return;
+            Record(clip);
+            playing = clip;
+            startedAt = Time.timeAsDouble;
+        }
+        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
+        public void PlayOneShot(AudioClip clip, float volumeScale)
+        {
+            if (clip == null) { Debug.LogWarning("PlayOneShot was called with a null AudioClip."); return; }
+            Record(clip);
+            oneShotsEndAt = Math.Max(oneShotsEndAt, Time.timeAsDouble + Length(clip));
+        }
+        public void Stop() { playing = null; oneShotsEndAt = double.NegativeInfinity; }
+        public void Pause() => Stop();
+
+        public static void PlayClipAtPoint(AudioClip clip, Vector3 position) => PlayClipAtPoint(clip, position, 1f);
+        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume)
+        {
+            var go = new GameObject("One shot audio");
+            go.transform.position = position;
+            var source = go.AddComponent<AudioSource>();
+            source.clip = clip;
+            source.spatialBlend = 1f;
+            source.volume = volume;
+            source.Play();
+            Destroy(go, clip != null ? clip.length * Math.Max(Time.timeScale, 0.01f) : 0f);
+        }
+
+        internal override void OnEngineEnable() { if (playOnAwake) Play(); }
+        internal override void OnEngineDisable() => Stop();
+    }
+
+    public class AudioListener : Behaviour
+    {
+        public static float volume = 1f;
+        public static bool pause;
+    }
+
+    public class AudioLowPassFilter : Behaviour
+    {
+        public float cutoffFrequency = 5000f, lowpassResonanceQ = 1f;
+    }
+}
+
+namespace UnityEngine.Audio
+{
+    public class AudioMixerGroup : Object { }
+}

@@ -1,0 +1,42 @@
+// Stand-in for Unity's NavMeshAgent (UnityEngine.AI): no navmesh; it moves straight toward its destination at its speed and reports its velocity.
+using System;
+
+namespace UnityEngine.AI
+{
+    public class NavMeshAgent : Behaviour
+    {
+        public float speed = 3.5f, angularSpeed = 120f, acceleration = 8f, stoppingDistance, radius = 0.5f, height = 2f, baseOffset;
+        public bool updatePosition = true, updateRotation = true, autoBraking = true;
+        [NonSerialized] public bool isStopped;
+        [NonSerialized] Vector3 target;
+        [NonSerialized] bool hasTarget;
+        [NonSerialized] Vector3 v;
+
+        public bool hasPath => hasTarget;
+        public bool pathPending => false;
+        public bool isOnNavMesh => Live;
+        public Vector3 destination { get => hasTarget ? target : transform.position; set => SetDestination(value); }
+        public Vector3 velocity { get => v; set => v = value; }
+        public Vector3 desiredVelocity => hasTarget && !isStopped ? Flat(target - transform.position).normalized * speed : Vector3.zero;
+        public Vector3 nextPosition { get => transform.position; set => transform.position = value; }
+        public float remainingDistance => hasTarget ? Flat(target - transform.position).magnitude : 0f;
+        static Vector3 Flat(Vector3 d) => new Vector3(d.x, 0f, d.z);
+
+        public bool SetDestination(Vector3 target) { this.target = target; hasTarget = true; return true; }
+        public void ResetPath() { hasTarget = false; v = Vector3.zero; }
+        public bool Warp(Vector3 newPosition) { transform.position = newPosition; ResetPath(); return true; }
+        public void Move(Vector3 offset) => transform.position += offset;
+
+        internal void Advance(float dt)
+        {
+            Vector3 d = hasTarget ? Flat(target - transform.position) : Vector3.zero;
+            float dist = d.magnitude;
+            if (isStopped || !hasTarget || dist <= Math.Max(stoppingDistance, 1e-3f) || dt <= 0f) { v = Vector3.zero; return; }
+            float step = Math.Min(speed * dt, dist - stoppingDistance);
+            v = d / dist * (step / dt);
+            if (updatePosition) transform.position += d / dist * step;
+            if (updateRotation) transform.rotation = Quaternion.RotateTowards(transform.rotation, Quaternion.LookRotation(d), angularSpeed * dt);
+        }
+        internal override void OnEngineDisable() => v = Vector3.zero;
+    }
+}
