@@ -1,15 +1,15 @@
 // Stand-in for the game's Enemy (the hub on Enable/Controller that links an enemy's parts) and its
-// EnemyState. The host writes CurrentState (e.g. Despawn to start the way out); EnemyParent sets
-// Spawn when the enemy spawns.
+// EnemyState. The host writes CurrentState (Despawn or Despawning to start the way out); EnemyParent
+// sets Roaming when the enemy spawns and Despawn when it is taken out.
 using Photon.Pun;
 using UnityEngine;
 
 // The mod waits on both exit names: the Evoker and the Vindicator on Despawn, the Pillager on Despawning.
-public enum EnemyState { Spawn, Roaming, Despawn, Despawning }
+public enum EnemyState { Roaming, Despawn, Despawning }
 
 public class Enemy : MonoBehaviour
 {
-    public EnemyState CurrentState = EnemyState.Spawn;
+    public EnemyState CurrentState = EnemyState.Roaming;
     public EnemyParent EnemyParent;
     public PhotonView PhotonView;
     public EnemyNavMeshAgent NavMeshAgent;

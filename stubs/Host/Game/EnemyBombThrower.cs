@@ -73,7 +73,7 @@ public class EnemyBombThrower : MonoBehaviour
         stateTimer = 0f;
     }
 
-    public void StateIdle()
+    private void StateIdle()
     {
         if (!stateImpulse) return;
         stateImpulse = false;
@@ -81,7 +81,7 @@ public class EnemyBombThrower : MonoBehaviour
     }
 
     // Walks to where the target stood when the state began and looks at it.
-    public void StateInvestigate()
+    private void StateInvestigate()
     {
         if (stateImpulse)
         {
@@ -149,7 +149,7 @@ public class EnemyBombThrower : MonoBehaviour
     }
 
     // In the band: stands facing the target, goes to melee when it comes close, throws the head when grown.
-    public void StateThrowing()
+    private void StateThrowing()
     {
         if (stateImpulse)
         {
@@ -163,7 +163,7 @@ public class EnemyBombThrower : MonoBehaviour
     }
 
     // Stands facing the target and fights from where it is.
-    public void StateAttack()
+    private void StateAttack()
     {
         if (stateImpulse)
         {
@@ -176,7 +176,7 @@ public class EnemyBombThrower : MonoBehaviour
     }
 
     // Melee: one swing a second while the target stays within 3 m, then back to throwing.
-    public void StateClose()
+    private void StateClose()
     {
         if (!TargetValid()) { UpdateState(State.Idle); return; }
         FaceTarget();

@@ -31,7 +31,7 @@ public class EnemyParent : MonoBehaviour
         Spawned = true;
         if (EnableObject != null) EnableObject.SetActive(true);
         if (Enemy == null) return;
-        Enemy.CurrentState = EnemyState.Spawn;
+        Enemy.CurrentState = EnemyState.Roaming;
         if (Enemy.Health != null) Enemy.Health.OnSpawn();
         var mouth = Enemy.GetComponent<EnemySlowMouth>();
         if (mouth != null) mouth.OnSpawn();

@@ -49,7 +49,7 @@ public class EnemyRobe : MonoBehaviour
         stateTimer = 0f;
     }
 
-    public void StateIdle()
+    private void StateIdle()
     {
         if (!stateImpulse) return;
         stateImpulse = false;
@@ -70,13 +70,13 @@ public class EnemyRobe : MonoBehaviour
     }
 
     // One swing (1 s, standing), then the chase again.
-    public void StateAttack()
+    private void StateAttack()
     {
         Swing(1f);
     }
 
     // Blocked on its way: swings at what is in front for 1.5 s, then chases again.
-    public void StateStuckAttack()
+    private void StateStuckAttack()
     {
         Swing(1.5f);
     }

@@ -31,8 +31,6 @@ public class EnemySlowMouth : MonoBehaviour
 
     private EnemyNavMeshAgent Nav => GetComponent<EnemyNavMeshAgent>();
 
-    private void Start() => enemy = GetComponent<Enemy>();
-
     private void Awake()
     {
         enemy = GetComponent<Enemy>();
@@ -43,6 +41,8 @@ public class EnemySlowMouth : MonoBehaviour
         var health = GetComponent<EnemyHealth>();
         if (health != null) health.onDeath.AddListener(OnDeath);
     }
+
+    private void Start() => enemy = GetComponent<Enemy>();
 
     // Stand-in only: the host hands the mouth its target (null: none), as its vision would.
     public void StandInSetTarget(PlayerAvatar player)
@@ -92,7 +92,7 @@ public class EnemySlowMouth : MonoBehaviour
         UpdateState(State.Spawn);
     }
 
-    public void StateSpawn()
+    private void StateSpawn()
     {
         if (stateImpulse) { stateImpulse = false; stateTimer = 1f; }
         stateTimer -= Time.deltaTime;
@@ -101,7 +101,7 @@ public class EnemySlowMouth : MonoBehaviour
     }
 
     // Without a target it hides and now and then pukes.
-    public void StateIdle()
+    private void StateIdle()
     {
         if (stateImpulse) { stateImpulse = false; Nav?.ResetPath(); }
         OverrideHideEnemy();
@@ -146,7 +146,7 @@ public class EnemySlowMouth : MonoBehaviour
     }
 
     // Flies at the target and latches on within reach (1.5 m across).
-    public void StateGoToPlayer()
+    private void StateGoToPlayer()
     {
         stateImpulse = false;
         if (playerTarget == null || currentTarget == null) { UpdateState(State.Idle); return; }
@@ -187,7 +187,7 @@ public class EnemySlowMouth : MonoBehaviour
         UpdateState(State.Death);
     }
 
-    public void StateDeath()
+    private void StateDeath()
     {
         if (stateImpulse) { stateImpulse = false; stateTimer = 1f; Nav?.ResetPath(); }
         stateTimer -= Time.deltaTime;
