@@ -77,14 +77,14 @@ public static class PillagerTuning
 
     public static string RhythmPreview()
     {
-        // This reads the live config value, not PreferredDistance. For example, 8 m prints 8.2 /
-        // 7.8 / 8.0.
+        // This reads the live config values, not PreferredDistance, MaxHealth or ArrowDamage. For
+        // example, 8 m prints 8.2 / 7.8 / 8.0.
         var baseline = IllagerConfig.PillagerPreferredDistance.Value;
         return
-            $"血量={MaxHealth}，保持距离={baseline:F1}m" +
+            $"血量={IllagerConfig.PillagerHealth.Value}，保持距离={baseline:F1}m" +
             $"（进 {ApproachEnterDistance(baseline):F1} / 退 {RetreatEnterDistance(baseline):F1} / 退出 {RetreatExitDistance(baseline):F1}，容差 {ArrivalTolerance:F1}）" +
             $"，节拍={ReloadDuration:F1}s 装填 + {ReadyDelay:F1}s 待发" +
-            $"，箭伤={ArrowDamage}，箭速={ArrowSpeed:F1}m/s，寿命={ArrowLifeSeconds:F1}s" +
+            $"，箭伤={IllagerConfig.PillagerDamage.Value}，箭速={ArrowSpeed:F1}m/s，寿命={ArrowLifeSeconds:F1}s" +
             $"，最大仰角=±{MaxFireElevationDegrees:F0}°";
     }
 }

@@ -127,7 +127,7 @@ namespace Illagers
                 var seconds = ReviveSeconds;
                 // The negated comparison also sends NaN to the floor. For example, 1.0 becomes 2.5
                 // and 4.0 stays 4.0.
-                if (!(seconds > ReviveSecondsFloor))
+                if (!(seconds >= ReviveSecondsFloor))
                 {
                     Plugin.Log?.LogWarning($"[Totem] ReviveSeconds={seconds} 无效或低于下限，已钳到 {ReviveSecondsFloor:F1}s。" +
                                            $"原版还要求尸体静止满 {ReviveSecondsFloor:F1}s 才结算复活，再低不会更快（见 EvokerTuning.TotemReviveSeconds）。");
