@@ -676,7 +676,7 @@ namespace Illagers
         {
             // _castSequence counts only successful releases, so the gap stays 0 until one
             // succeeds. This includes retries after a failed first summon.
-            float gapDuration = _castSequence == 0 ? 0f : GroundSearchUp;
+            float gapDuration = _castSequence == 0 ? 0f : EvokerTuning.PreCastGap;
             // This 1s must match castDuration in CastNormalizedTime, which maps the cast animation
             // onto it.
             float castDuration = 1f;
