@@ -84,8 +84,6 @@ namespace BepInEx.Configuration
         // Values read from the file whose keys no Bind has claimed yet; they are kept when saving.
         private readonly Dictionary<(string Section, string Key), string> _orphans = new Dictionary<(string, string), string>();
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
-
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = Path.GetFullPath(configPath);

@@ -30,7 +30,6 @@ namespace Photon.Pun
         // This machine is always the master: offline, and in any room the stand-in opens.
         public static Player MasterClient => _players[0];
         public static bool IsMasterClient => true;
-        public static Player[] PlayerList => InRoom ? (Player[])_players.Clone() : new Player[0];
 
         // Stand-in only: joins a room of `actors` players; this machine is actor 1 and the master.
         public static void StandInOpenRoom(int actors)

@@ -9,8 +9,6 @@ namespace REPOLib.Modules
     {
         private static readonly List<EnemySetup> Registered = new List<EnemySetup>();
 
-        public static IReadOnlyList<EnemySetup> RegisteredEnemies => Registered;
-
         public static EnemySetup RegisterEnemy(EnemySetup enemySetup)
         {
             if (enemySetup == null || Registered.Contains(enemySetup)) return enemySetup;

@@ -51,8 +51,6 @@ namespace REPOLib.Modules
     {
         private static readonly Dictionary<string, GameObject> Prefabs = new Dictionary<string, GameObject>();
 
-        public static void RegisterNetworkPrefab(GameObject prefab) => RegisterNetworkPrefab(prefab.name, prefab);
-
         public static void RegisterNetworkPrefab(string prefabId, GameObject prefab)
         {
             if (prefab != null) Prefabs.TryAdd(prefabId, prefab);

@@ -17,16 +17,13 @@ namespace UnityEngine
             this.name = name; this.length = length; this.frequency = frequency; this.channels = channels;
             samples = (int)Math.Round(length * frequency);
         }
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
-            => new AudioClip(name, frequency > 0 ? (float)lengthSamples / frequency : 0f, frequency, channels) { samples = lengthSamples };
     }
 
     public class AudioSource : Behaviour
     {
         public AudioClip clip;
-        public float volume = 1f, pitch = 1f, spatialBlend, minDistance = 1f, maxDistance = 500f, dopplerLevel = 1f, spread, panStereo, reverbZoneMix = 1f;
-        public bool loop, playOnAwake = true, mute, bypassEffects, bypassListenerEffects, bypassReverbZones, spatialize;
-        public int priority = 128;
+        public float volume = 1f, pitch = 1f, spatialBlend, minDistance = 1f, maxDistance = 500f;
+        public bool loop, playOnAwake = true, bypassEffects;
         public AudioRolloffMode rolloffMode;
         public Audio.AudioMixerGroup outputAudioMixerGroup;
 
@@ -39,11 +36,6 @@ namespace UnityEngine
         double Length(AudioClip c) => c.length / Math.Max(0.01f, Math.Abs(pitch));
 
         public bool isPlaying => (playing != null && (loop || Time.timeAsDouble - startedAt < Length(playing))) || Time.timeAsDouble < oneShotsEndAt;
-        public float time
-        {
-            get => playing == null ? 0f : (float)(Time.timeAsDouble - startedAt) * Math.Abs(pitch) % Math.Max(playing.length, 1e-6f);
-            set => startedAt = Time.timeAsDouble - value / Math.Max(0.01f, Math.Abs(pitch));
-        }
 
         void Record(AudioClip c) { played.Add(c); allPlayed.Add(c); }
         public void Play()
@@ -61,7 +53,6 @@ namespace UnityEngine
             oneShotsEndAt = Math.Max(oneShotsEndAt, Time.timeAsDouble + Length(clip));
         }
         public void Stop() { playing = null; oneShotsEndAt = double.NegativeInfinity; }
-        public void Pause() => Stop();
 
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position) => PlayClipAtPoint(clip, position, 1f);
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume)
@@ -83,12 +74,10 @@ namespace UnityEngine
     public class AudioListener : Behaviour
     {
         public static float volume = 1f;
-        public static bool pause;
     }
 
     public class AudioLowPassFilter : Behaviour
     {
-        public float cutoffFrequency = 5000f, lowpassResonanceQ = 1f;
     }
 }
 

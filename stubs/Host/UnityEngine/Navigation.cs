@@ -5,27 +5,18 @@ namespace UnityEngine.AI
 {
     public class NavMeshAgent : Behaviour
     {
-        public float speed = 3.5f, angularSpeed = 120f, acceleration = 8f, stoppingDistance, radius = 0.5f, height = 2f, baseOffset;
-        public bool updatePosition = true, updateRotation = true, autoBraking = true;
+        public float speed = 3.5f, angularSpeed = 120f, acceleration = 8f, stoppingDistance;
+        public bool updatePosition = true, updateRotation = true;
         [NonSerialized] public bool isStopped;
         [NonSerialized] Vector3 target;
         [NonSerialized] bool hasTarget;
         [NonSerialized] Vector3 v;
 
-        public bool hasPath => hasTarget;
-        public bool pathPending => false;
-        public bool isOnNavMesh => Live;
-        public Vector3 destination { get => hasTarget ? target : transform.position; set => SetDestination(value); }
         public Vector3 velocity { get => v; set => v = value; }
-        public Vector3 desiredVelocity => hasTarget && !isStopped ? Flat(target - transform.position).normalized * speed : Vector3.zero;
-        public Vector3 nextPosition { get => transform.position; set => transform.position = value; }
-        public float remainingDistance => hasTarget ? Flat(target - transform.position).magnitude : 0f;
         static Vector3 Flat(Vector3 d) => new Vector3(d.x, 0f, d.z);
 
         public bool SetDestination(Vector3 target) { this.target = target; hasTarget = true; return true; }
         public void ResetPath() { hasTarget = false; v = Vector3.zero; }
-        public bool Warp(Vector3 newPosition) { transform.position = newPosition; ResetPath(); return true; }
-        public void Move(Vector3 offset) => transform.position += offset;
 
         internal void Advance(float dt)
         {

@@ -1,7 +1,6 @@
-// Stand-in for Unity's ParticleSystem: settings through its module structs, Play/Stop/Clear/Emit, a particle count from emission and lifetime.
+// Stand-in for Unity's ParticleSystem: settings through its module structs, Play/Stop/Emit, a particle count from emission and lifetime.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace UnityEngine
 {
@@ -18,8 +17,6 @@ namespace UnityEngine
             public ParticleSystemCurveMode mode;
             public float constantMin, constantMax;
             public MinMaxCurve(float constant) { mode = ParticleSystemCurveMode.Constant; constantMin = constantMax = constant; }
-            public MinMaxCurve(float min, float max) { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; }
-            public float constant { get => constantMax; set => constantMin = constantMax = value; }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
 
@@ -37,21 +34,17 @@ namespace UnityEngine
             public int maxParticles { get => ps.maxParticles; set => ps.maxParticles = value; }
             public ParticleSystemSimulationSpace simulationSpace { get => ps.simulationSpace; set => ps.simulationSpace = value; }
             public ParticleSystemEmitterVelocityMode emitterVelocityMode { get => ps.emitterVelocityMode; set => ps.emitterVelocityMode = value; }
-            public float simulationSpeed { get => ps.simulationSpeed; set => ps.simulationSpeed = value; }
-            public Color startColor { get => ps.startColor; set => ps.startColor = value; }
         }
         public struct EmissionModule
         {
             readonly ParticleSystem ps;
             internal EmissionModule(ParticleSystem ps) { this.ps = ps; }
-            public bool enabled { get => ps.emissionEnabled; set => ps.emissionEnabled = value; }
             public MinMaxCurve rateOverTime { get => ps.rateOverTime; set => ps.rateOverTime = value; }
         }
         public struct ShapeModule
         {
             readonly ParticleSystem ps;
             internal ShapeModule(ParticleSystem ps) { this.ps = ps; }
-            public bool enabled { get => ps.shapeEnabled; set => ps.shapeEnabled = value; }
             public ParticleSystemShapeType shapeType { get => ps.shapeType; set => ps.shapeType = value; }
             public float radius { get => ps.shapeRadius; set => ps.shapeRadius = value; }
         }
@@ -64,13 +57,12 @@ namespace UnityEngine
         }
 
         [SerializeField] internal float duration = 5f, shapeRadius = 1f, simulationSpeed = 1f;
-        [SerializeField] internal bool loop = true, playOnAwake = true, emissionEnabled = true, shapeEnabled = true;
+        [SerializeField] internal bool loop = true, playOnAwake = true, emissionEnabled = true;
         [SerializeField] internal MinMaxCurve startLifetime = 5f, startSpeed = 5f, startSize = 1f, gravityModifier = 0f, rateOverTime = 10f;
         [SerializeField] internal int maxParticles = 1000;
         [SerializeField] internal ParticleSystemSimulationSpace simulationSpace;
         [SerializeField] internal ParticleSystemEmitterVelocityMode emitterVelocityMode = ParticleSystemEmitterVelocityMode.Rigidbody;
         [SerializeField] internal ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone;
-        [SerializeField] internal Color startColor = Color.white;
         [SerializeField] internal List<string> toggles = new List<string>();
 
         public MainModule main => new MainModule(this);
@@ -80,8 +72,6 @@ namespace UnityEngine
         public ToggleModule forceOverLifetime => new ToggleModule(this, "forceOverLifetime");
         public ToggleModule limitVelocityOverLifetime => new ToggleModule(this, "limitVelocityOverLifetime");
         public ToggleModule lifetimeByEmitterSpeed => new ToggleModule(this, "lifetimeByEmitterSpeed");
-        public ToggleModule colorOverLifetime => new ToggleModule(this, "colorOverLifetime");
-        public ToggleModule sizeOverLifetime => new ToggleModule(this, "sizeOverLifetime");
 
         [NonSerialized] bool playing, emitting;
         [NonSerialized] float elapsed, emitDebt;
@@ -90,12 +80,7 @@ namespace UnityEngine
         [NonSerialized] public int playCount, emittedCount;
 
         public bool isPlaying => playing;
-        public bool isEmitting => emitting;
-        public bool isStopped => !playing && deaths.Count == 0;
-        public bool isPaused => false;
         public int particleCount => deaths.Count;
-        public float time => elapsed;
-        public bool IsAlive(bool withChildren = true) => Tree(withChildren).Any(p => p.playing || p.deaths.Count > 0);
 
         IEnumerable<ParticleSystem> Tree(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
         public void Play(bool withChildren = true)
@@ -112,7 +97,6 @@ namespace UnityEngine
                 p.playing = p.deaths.Count > 0; // stays playing until its last particle dies
             }
         }
-        public void Clear(bool withChildren = true) { foreach (ParticleSystem p in Tree(withChildren)) { p.deaths.Clear(); p.playing = p.emitting; } }
         public void Emit(int count)
         {
             for (int i = 0; i < count && deaths.Count < maxParticles; i++) { deaths.Add(Time.timeAsDouble + startLifetime.constantMax); emittedCount++; }

@@ -1,4 +1,4 @@
-// Stand-in for Unity's rendering types: Renderer (and Mesh/Skinned/Particle renderers), Material, MaterialPropertyBlock, Shader; they hold what was set.
+// Stand-in for Unity's rendering types: Renderer (and Mesh/Skinned renderers), Material, MaterialPropertyBlock, Shader; they hold what was set.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -8,7 +8,6 @@ namespace UnityEngine
     public class Shader : Object
     {
         static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
-        static readonly Dictionary<string, Shader> found = new Dictionary<string, Shader>();
         internal readonly HashSet<int> properties;
         public Shader(string name, params string[] propertyNames) // stand-in-only: a shader declaring these properties
         {
@@ -20,7 +19,6 @@ namespace UnityEngine
             if (!ids.TryGetValue(name, out int id)) ids[name] = id = ids.Count + 1;
             return id;
         }
-        public static Shader Find(string name) { if (!found.TryGetValue(name, out Shader s)) found[name] = s = new Shader(name); return s; }
     }
 
     public class Material : Object
@@ -31,21 +29,6 @@ namespace UnityEngine
         public Material(Material source) { shader = source.shader; name = source.name; values = new Dictionary<int, object>(source.values); }
         // A property exists if the shader declares it or it was set on this material.
         public bool HasProperty(int id) => values.ContainsKey(id) || (shader?.properties.Contains(id) ?? false);
-        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        T Get<T>(int id) => values.TryGetValue(id, out object v) && v is T t ? t : default;
-        public void SetFloat(int id, float v) => values[id] = v;
-        public void SetFloat(string name, float v) => SetFloat(Shader.PropertyToID(name), v);
-        public float GetFloat(int id) => Get<float>(id);
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public void SetInt(int id, int v) => values[id] = v;
-        public void SetInt(string name, int v) => SetInt(Shader.PropertyToID(name), v);
-        public int GetInt(int id) => Get<int>(id);
-        public int GetInt(string name) => GetInt(Shader.PropertyToID(name));
-        public void SetColor(int id, Color v) => values[id] = v;
-        public void SetColor(string name, Color v) => SetColor(Shader.PropertyToID(name), v);
-        public Color GetColor(int id) => Get<Color>(id);
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
     }
 
     public sealed class MaterialPropertyBlock
@@ -55,41 +38,19 @@ namespace UnityEngine
         public void Clear() => values.Clear();
         T Get<T>(int id) => values.TryGetValue(id, out object v) && v is T t ? t : default;
         public void SetFloat(int id, float v) => values[id] = v;
-        public void SetFloat(string name, float v) => SetFloat(Shader.PropertyToID(name), v);
         public float GetFloat(int id) => Get<float>(id);
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public void SetInt(int id, int v) => values[id] = v;
-        public void SetInt(string name, int v) => SetInt(Shader.PropertyToID(name), v);
-        public int GetInt(int id) => Get<int>(id);
         public void SetColor(int id, Color v) => values[id] = v;
-        public void SetColor(string name, Color v) => SetColor(Shader.PropertyToID(name), v);
-        public Color GetColor(int id) => Get<Color>(id);
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-        public bool HasFloat(int id) => values.TryGetValue(id, out object v) && v is float;
-        public bool HasColor(int id) => values.TryGetValue(id, out object v) && v is Color;
     }
 
     public class Renderer : Component
     {
         [SerializeField] bool m_Enabled = true;
         [SerializeField] Material[] m_Materials = new Material[0];
-        [NonSerialized] bool instanced;
         [NonSerialized] MaterialPropertyBlock block;
         public Bounds localBounds = new Bounds(Vector3.zero, Vector3.one); // the mesh's box; the stand-in has no mesh
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
-        public bool isVisible => m_Enabled && Live;
-        public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set { m_Materials = (Material[])(value ?? new Material[0]).Clone(); instanced = false; } }
+        public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set { m_Materials = (Material[])(value ?? new Material[0]).Clone(); } }
         public Material sharedMaterial { get => m_Materials.Length > 0 ? m_Materials[0] : null; set => sharedMaterials = new[] { value }; }
-        public Material[] materials
-        {
-            get
-            {
-                if (!instanced) { m_Materials = m_Materials.Select(m => m == null ? null : new Material(m) { name = m.name + " (Instance)" }).ToArray(); instanced = true; }
-                return (Material[])m_Materials.Clone();
-            }
-            set => sharedMaterials = value;
-        }
-        public Material material { get { Material[] m = materials; return m.Length > 0 ? m[0] : null; } set => sharedMaterial = value; }
         public Bounds bounds
         {
             get
@@ -117,6 +78,5 @@ namespace UnityEngine
     }
 
     public class MeshRenderer : Renderer { }
-    public class SkinnedMeshRenderer : Renderer { public Transform rootBone; public Transform[] bones = new Transform[0]; }
-    public class ParticleSystemRenderer : Renderer { }
+    public class SkinnedMeshRenderer : Renderer { }
 }
