@@ -31,7 +31,7 @@ public class EnemyDirector : MonoBehaviour
         if (instance == this) instance = null;
     }
 
-    // Picks the level's enemies: a random draw from each pool into enemyList.
+    // Picks the level's enemies: a random draw from each pool into enemyList, each setup once.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AmountSetup()
     {
@@ -44,7 +44,7 @@ public class EnemyDirector : MonoBehaviour
     private void Draw(List<EnemySetup> pool, int amount)
     {
         var left = new List<EnemySetup>();
-        foreach (EnemySetup setup in pool) if (setup != null) left.Add(setup);
+        foreach (EnemySetup setup in pool) if (setup != null && !enemyList.Contains(setup)) left.Add(setup);
         for (int i = 0; i < amount && left.Count > 0; i++)
         {
             int pick = Random.Range(0, left.Count);
