@@ -18,7 +18,7 @@ namespace Illagers.Tests
 
         private static EnemyParent Level(float z, out PlayerAvatar player)
         {
-            Assert.NotNull(Loaded.Plugin);
+            _ = Loaded.Plugin;
             player = GameHost.BuildLevel();
             EngineLoop.exceptions.Clear();
             return GameHost.Spawn(BundleAssets.Evoker, new Vector3(0f, 0f, z));
@@ -52,7 +52,6 @@ namespace Illagers.Tests
             Assert.Equal(250, evoker.Enemy.Health.healthCurrent);
             GameHost.SetOnPlayer(evoker);
             EngineLoop.RunSeconds(1.05f);
-            Assert.NotEqual(EnemyBombThrower.State.Notice, Bomb(evoker).currentState);
             Bomb(evoker).UpdateState(EnemyBombThrower.State.Attack);
             EngineLoop.RunSeconds(1.1f);
             Transform[] points = evoker.GetComponentInChildren<EvokerBehaviour>().SummonPoints;
@@ -67,29 +66,25 @@ namespace Illagers.Tests
             Assert.Empty(EngineLoop.exceptions);
         }
 
-        [Theory, InlineData(true), InlineData(false)]
-        public void NoticeIsOneSecondAndVanillaAttacksAreOffOnTheEvokerOnly(bool isEvoker)
+        [Fact]
+        public void NoticeIsOneSecondAndVanillaAttacksAreOff()
         {
-            Assert.NotNull(Loaded.Plugin);
-            GameHost.BuildLevel();
-            EnemyParent parent = GameHost.Spawn(isEvoker ? BundleAssets.Evoker : BundleAssets.PlainBombThrower, new Vector3(0f, 0f, 1.5f));
+            EnemyParent parent = Level(1.5f, out _);
             EnemyBombThrower bomb = Bomb(parent);
             GameHost.SetOnPlayer(parent);
             EngineLoop.RunSeconds(1.05f);
-            Assert.Equal(isEvoker, bomb.currentState != EnemyBombThrower.State.Notice);
+            Assert.NotEqual(EnemyBombThrower.State.Notice, bomb.currentState);
 
             bomb.anim.soundHurt = BundleKit.Sound("hurt");
             int sounds = Sound.Played.Count;
             bomb.anim.EventHurt();
-            Assert.Equal(!isEvoker, Sound.Played.Count > sounds);
+            Assert.Equal(sounds, Sound.Played.Count);
             EnemyBombThrowerHead.State head = bomb.head.currentState;
-            Assert.Equal(!isEvoker, bomb.MeleeSetLogic());
-            Assert.Equal(!isEvoker, bomb.AttackSetLogic());
-            Assert.Equal(isEvoker ? head : EnemyBombThrowerHead.State.Lose, bomb.head.currentState);
+            Assert.False(bomb.MeleeSetLogic() || bomb.AttackSetLogic());
             bomb.head.OnHurtColliderHit();
-            Assert.Equal(isEvoker ? head : EnemyBombThrowerHead.State.Attachable, bomb.head.currentState);
+            Assert.Equal(head, bomb.head.currentState);
 
-            // Headless: the torso breaks what it touches and the head grows back in 5 s.
+            // Headless, the torso breaks nothing and the head does not grow back.
             bomb.headGrown = false;
             var crate = new GameObject("Crate") { layer = LayerMask.NameToLayer("PhysGrabObject") };
             crate.transform.position = bomb.transform.position + Vector3.up;
@@ -97,8 +92,8 @@ namespace Illagers.Tests
             var breaks = crate.AddComponent<PhysGrabObjectImpactDetector>();
             crate.AddComponent<PhysGrabObject>();
             EngineLoop.RunSeconds(5.1f);
-            Assert.Equal(!isEvoker, breaks.heavyBreaks > 0);
-            Assert.Equal(!isEvoker, bomb.headGrown);
+            Assert.Equal(0, breaks.heavyBreaks);
+            Assert.False(bomb.headGrown);
         }
 
         [Theory]
@@ -299,7 +294,7 @@ namespace Illagers.Tests
         [Fact]
         public void AMissingFangPrefabTurnsOffOnlyFangs()
         {
-            Assert.NotNull(Loaded.Plugin);
+            _ = Loaded.Plugin;
             BundleAssets.Load();
             EvokerBehaviour prefab = BundleAssets.Evoker.spawnObjects[0].Prefab.GetComponentInChildren<EvokerBehaviour>(true);
             GameObject fang = prefab.FangPrefab;

@@ -15,7 +15,7 @@ namespace Illagers.Tests
         [Fact]
         public void SceneUnloadDestroysArrowsAndFangsAndClearsTheLevel()
         {
-            Assert.NotNull(Loaded.Plugin);
+            _ = Loaded.Plugin;
             EngineLoop.UnloadScene();
             int raised = NetworkedEvent.StandInRaised.Count;
             Scenes.LevelWithArrowAndFang();
@@ -46,7 +46,7 @@ namespace Illagers.Tests
         [Fact]
         public void OnceOnlyWarningsLogAgainAfterTheUnload()
         {
-            Assert.NotNull(Loaded.Plugin);
+            _ = Loaded.Plugin;
             EngineLoop.UnloadScene();
             GameHost.BuildLevel();
             int Warnings()

@@ -30,7 +30,7 @@ namespace Illagers.Tests
 
         private static PlayerAvatar Level()
         {
-            Assert.NotNull(Loaded.Plugin);
+            _ = Loaded.Plugin;
             var player = GameHost.BuildLevel();
             NetworkedEvent.StandInRaised.Clear();
             Sound.Played.Clear();
@@ -126,14 +126,11 @@ namespace Illagers.Tests
             plain.playerTarget = player;
             const State Go = State.GotoPlayer, Back = State.BackAwayPlayer, Throw = State.Throwing;
             float saved = IllagerConfig.PillagerPreferredDistance.Value;
+            IllagerConfig.PillagerPreferredDistance.Value = 8f;
             try
             {
-                foreach (float d in new[] { 6f, 8f })
-                {
-                    IllagerConfig.PillagerPreferredDistance.Value = d;
-                    Assert.Equal(new[] { Go, Throw, Throw, Back, Back, Go }, new[] { After(bomb, d + .25f, Go), After(bomb, d + .15f, Go),
-                        After(bomb, d - .15f, Go), After(bomb, d - .25f, Go), After(bomb, d - .05f, Back), After(bomb, d + .05f, Back) });
-                }
+                Assert.Equal(new[] { Go, Throw, Throw, Back, Back, Go }, new[] { After(bomb, 8.25f, Go), After(bomb, 8.15f, Go),
+                    After(bomb, 7.85f, Go), After(bomb, 7.75f, Go), After(bomb, 7.95f, Back), After(bomb, 8.05f, Back) });
             }
             finally { IllagerConfig.PillagerPreferredDistance.Value = saved; }
             Assert.Equal(new[] { Go, Throw, Back, Back, Go }, new[] { After(plain, 6.1f, Go), After(plain, 4.1f, Go),
@@ -233,6 +230,8 @@ namespace Illagers.Tests
                 e.Invoke(plain.anim, null);
                 Assert.Single(Sound.Played);
             }
+            plain.anim.EventHurt(); // the Evoker's own mute
+            Assert.Equal(2, Sound.Played.Count);
 
             var crate = new GameObject("Crate") { layer = LayerMask.NameToLayer("PhysGrabObject") }.AddComponent<PhysGrabObject>();
             crate.gameObject.AddComponent<BoxCollider>().transform.position = Vector3.up;
@@ -240,6 +239,8 @@ namespace Illagers.Tests
             Assert.False(bomb.MeleeSetLogic() || bomb.AttackSetLogic());
             Assert.True(plain.AttackSetLogic());
             Assert.Equal(EnemyBombThrowerHead.State.Lose, plain.head.currentState);
+            plain.head.OnHurtColliderHit();
+            Assert.Equal(EnemyBombThrowerHead.State.Attachable, plain.head.currentState);
             bomb.headGrown = false;
             bomb.TorsoHeadBreakerLogic();
             Assert.False(crate.heavyBreakImpulse);

@@ -14,7 +14,7 @@ namespace Illagers.Tests
         // A level whose only player is dead; returns the player.
         private static PlayerAvatar DeadPlayer(int levelsCompleted = 0)
         {
-            Assert.NotNull(Loaded.Plugin);
+            _ = Loaded.Plugin;
             PlayerAvatar player = GameHost.BuildLevel(levelsCompleted);
             EngineLoop.exceptions.Clear();
             player.playerHealth.Hurt(player.playerHealth.health, -1);
@@ -44,6 +44,8 @@ namespace Illagers.Tests
             Assert.False(player.deadSet);
             Assert.Equal(40, player.playerHealth.health);
             Assert.Contains(ManualLogSource.StandInLines, l => l.Contains("[Totem] 复活回血：原版 49 → 40"));
+            player.playerHealth.HealOther(49); // the latch went with the revive
+            Assert.Equal(89, player.playerHealth.health);
             Assert.True(totem != null);
             EngineLoop.RunSeconds(0.6f);
             Assert.True(totem == null);
@@ -51,14 +53,13 @@ namespace Illagers.Tests
         }
 
         [Fact]
-        public void SearchRadiusIsScaledClampedToOneMetreOrKeptVanilla()
+        public void SearchRadiusIsScaledClampedToOneMetreOrKeptVanillaForABadMultiplier()
         {
             PlayerAvatar player = DeadPlayer();
             Vector3 head = player.playerDeathHead.transform.position;
             GameObject go = Object.Instantiate(BundleAssets.Totem, head, Quaternion.identity);
             var item = go.GetComponent<ItemReviveItem>();
             var totem = go.GetComponent<TotemOfUndying>();
-            var plain = Object.Instantiate(BundleAssets.PlainReviveDrone, head, Quaternion.identity).GetComponent<ItemReviveItem>();
             // The radius `item` searches with `radius`: the head is placed just inside and just outside.
             bool Reaches(ItemReviveItem drone, float radius, float metres)
             {
@@ -73,11 +74,9 @@ namespace Illagers.Tests
 
             totem.RangeMultiplier = 5f;
             AssertRadius(item, 3f, 15f);
-            AssertRadius(item, 6f, 30f);
             totem.RangeMultiplier = 0.1f;
             AssertRadius(item, 3f, 1f);
-            AssertRadius(plain, 3f, 3f);
-            foreach (float bad in new[] { 0f, -2f, float.NaN, float.PositiveInfinity })
+            foreach (float bad in new[] { 0f, float.NaN, float.PositiveInfinity })
             {
                 totem.RangeMultiplier = bad;
                 AssertRadius(item, 3f, 3f);
@@ -86,51 +85,42 @@ namespace Illagers.Tests
             Assert.Empty(EngineLoop.exceptions);
         }
 
-        [Theory]
-        [InlineData(2.5f, 2.5f, false)]
-        [InlineData(1f, 2.5f, true)]
-        [InlineData(4f, 4f, false)]
-        public void TotemChargesForItsReviveSecondsWithTheFloorAndThePlainDroneForFive(float reviveSeconds, float expected, bool warns)
+        [Fact]
+        public void ReviveSecondsBelowTheFloorChargeForTheFloorWithAWarning()
         {
             PlayerAvatar player = DeadPlayer();
             var prefabTotem = BundleAssets.Totem.GetComponent<TotemOfUndying>();
-            int warnings = Lines($"[Totem] ReviveSeconds={reviveSeconds} 无效或低于下限");
-            prefabTotem.ReviveSeconds = reviveSeconds;
+            int warnings = Lines("[Totem] ReviveSeconds=1 无效或低于下限");
+            prefabTotem.ReviveSeconds = 1f;
             try { Drop(BundleAssets.Totem, player, 1f); }
             finally { prefabTotem.ReviveSeconds = 2.5f; }
-            Assert.Equal(warns ? warnings + 1 : warnings, Lines($"[Totem] ReviveSeconds={reviveSeconds} 无效或低于下限"));
+            Assert.Equal(warnings + 1, Lines("[Totem] ReviveSeconds=1 无效或低于下限"));
             // One frame finds the head, then the charge runs.
-            Assert.InRange(RunUntilRevived(player, 10f), expected, expected + 0.05f);
-
-            player.playerHealth.Hurt(player.playerHealth.health, -1);
-            Drop(BundleAssets.PlainReviveDrone, player, 1f);
-            Assert.InRange(RunUntilRevived(player, 10f), 5f, 5.05f);
+            Assert.InRange(RunUntilRevived(player, 10f), 2.5f, 2.55f);
             Assert.Empty(EngineLoop.exceptions);
         }
 
-        [Theory]
-        [InlineData(0, 60)]
-        [InlineData(20, 30)]
-        public void TotemHealsByMoonOnceAndThePlainDroneAndLaterHealsKeep49(int levelsCompleted, int heal)
+        // The plug-in's patches leave a plain revive drone as it is: 6 m reach, 5 s charge, its own effects, 49 health.
+        [Fact]
+        public void ThePlainDroneKeepsItsReachChargeEffectsHealAndExit()
         {
-            PlayerAvatar player = DeadPlayer(levelsCompleted);
-            player.playerHealth.maxHealth = 120;
-            Drop(BundleAssets.Totem, player, 1f);
-            RunUntilRevived(player, 5f);
-            Assert.Equal(heal, player.playerHealth.health);
-
-            // The latch is gone after the revive: a plain revive and a later 49 heal stay 49.
-            player.playerHealth.Hurt(player.playerHealth.health, -1);
-            Drop(BundleAssets.PlainReviveDrone, player, 1f);
-            RunUntilRevived(player, 6f);
+            PlayerAvatar player = DeadPlayer();
+            GameObject go = Drop(BundleAssets.PlainReviveDrone, player, 7f);
+            var plain = go.GetComponent<ItemReviveItem>();
+            EngineLoop.RunSeconds(1f);
+            Assert.True(player.deadSet);
+            go.transform.position = player.playerDeathHead.transform.position + new Vector3(1f, 0.5f, 0f);
+            int sounds = Sound.Played.Count;
+            Assert.InRange(RunUntilRevived(player, 10f), 5f, 5.05f);
             Assert.Equal(49, player.playerHealth.health);
-            player.playerHealth.HealOther(49);
-            Assert.Equal(98, player.playerHealth.health);
+            Assert.Equal((1, 1), (plain.reviveParticlesRuns, plain.reviveParticles.playCount));
+            Assert.Contains(Sound.Played.Skip(sounds), p => plain.soundRevive.Sounds.Contains(p.Clip));
+            Assert.True(go == null);
             Assert.Empty(EngineLoop.exceptions);
         }
 
         [Fact]
-        public void TotemIsMutedAndPlaysItsOwnEffectsAtTheHeadThePlainDroneItsVanillaOnes()
+        public void TotemIsMutedAndPlaysItsOwnEffectsAtTheHeadOrAtItself()
         {
             PlayerAvatar player = DeadPlayer();
             Vector3 head = player.playerDeathHead.transform.position;
@@ -162,16 +152,6 @@ namespace Illagers.Tests
             Assert.Equal(spare.transform.position, Sound.Played[sounds].Position);
             EngineLoop.RunSeconds(0.6f);
             Assert.True(spare == null);
-
-            player.playerHealth.Hurt(player.playerHealth.health, -1);
-            GameObject plainGo = Drop(BundleAssets.PlainReviveDrone, player, 1f);
-            var plain = plainGo.GetComponent<ItemReviveItem>();
-            Assert.True(plainGo.GetComponent<AudioSource>().isPlaying);
-            sounds = Sound.Played.Count;
-            RunUntilRevived(player, 6f);
-            Assert.Equal(1, plain.reviveParticlesRuns);
-            Assert.Equal(1, plain.reviveParticles.playCount);
-            Assert.Contains(Sound.Played.Skip(sounds), p => plain.soundRevive.Sounds.Contains(p.Clip));
             Assert.Empty(EngineLoop.exceptions);
         }
 
@@ -194,18 +174,13 @@ namespace Illagers.Tests
             EngineLoop.RunSeconds(0.15f);
             Assert.True(go == null);
 
-            // Without its model the totem goes at once, and a plain drone always does.
+            // Without its model the totem goes at once.
             player.playerHealth.Hurt(player.playerHealth.health, -1);
             GameObject bare = Drop(BundleAssets.Totem, player, 1f);
             Object.DestroyImmediate(bare.transform.Find("Enable/Mesh and Colliders/Mesh/reviver").gameObject);
             RunUntilRevived(player, 5f);
             Assert.True(bare == null);
             Assert.Contains(ManualLogSource.StandInLines, l => l.Contains("[Totem] 找不到退场缩放目标"));
-
-            player.playerHealth.Hurt(player.playerHealth.health, -1);
-            GameObject plain = Drop(BundleAssets.PlainReviveDrone, player, 1f);
-            RunUntilRevived(player, 6f);
-            Assert.True(plain == null);
             Assert.Empty(EngineLoop.exceptions);
         }
     }

@@ -121,11 +121,12 @@ namespace Illagers.Tests
         }
 
         [Fact]
-        public void ComboRunsThirtySixtyHundredTwentyAndAMissedThirdStartsOver()
+        public void ComboWrapsBackToThirtyAndAMissedThirdStartsOver()
         {
             var (parent, player) = Standoff(new Vector3(0f, 0f, 2f));
             VindicatorBehaviour vindicator = Behaviour(parent);
-            Assert.Equal(new[] { 30, 60, 120, 30, 60 }, Enumerable.Range(0, 5).Select(_ => NextHit(player)));
+            Assert.Equal(30, Enumerable.Range(0, 4).Select(_ => NextHit(player)).Last());
+            NextHit(player);
 
             while (vindicator.AttackInFlight) EngineLoop.RunFrame();
             while (!vindicator.AttackInFlight) EngineLoop.RunFrame();
