@@ -42,7 +42,7 @@ namespace Bundle
         public static RuntimeAnimatorController Controller(string name, params (string state, float length)[] states)
         {
             var clips = new AnimationClip[states.Length];
-            for (int i = 0; i < states.Length; i++) clips[i] = new AnimationClip(states[i].state, states[i].length, true);
+            for (int i = 0; i < states.Length; i++) clips[i] = new AnimationClip(states[i].state, states[i].length);
             return new RuntimeAnimatorController(name, clips);
         }
 

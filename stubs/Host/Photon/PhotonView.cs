@@ -1,6 +1,6 @@
 // Stand-in for Photon PUN's PhotonView, RPCs and PhotonMessageInfo: each live view gets a unique
 // ViewID; RPC runs the [PunRPC] methods on the view's object for targets that include this machine
-// and records the calls for Others.
+// (nothing runs for Others).
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -28,18 +28,6 @@ namespace Photon.Pun
 
     public class PhotonView : MonoBehaviour
     {
-        // Stand-in only: one RPC call sent to the other machines.
-        public sealed class StandInRpc
-        {
-            public int ViewID;
-            public string Method;
-            public RpcTarget Target;
-            public object[] Args;
-        }
-
-        // Stand-in only: every RPC sent with target Others or OthersBuffered, in order.
-        public static readonly List<StandInRpc> StandInSentToOthers = new List<StandInRpc>();
-
         private static readonly Dictionary<int, PhotonView> Views = new Dictionary<int, PhotonView>();
         private static int _lastViewId;
         private int _viewId;
@@ -79,11 +67,7 @@ namespace Photon.Pun
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
             parameters ??= new object[0];
-            if (target == RpcTarget.Others || target == RpcTarget.OthersBuffered)
-            {
-                StandInSentToOthers.Add(new StandInRpc { ViewID = ViewID, Method = methodName, Target = target, Args = parameters });
-                return;
-            }
+            if (target == RpcTarget.Others || target == RpcTarget.OthersBuffered) return;
             // All*, and MasterClient: this machine is always the master.
             var info = new PhotonMessageInfo(PhotonNetwork.LocalPlayer, 0, this);
             int called = 0;

@@ -8,9 +8,8 @@ namespace UnityEngine
     public class AnimationClip : Object
     {
         public AnimationClip() { }
-        public AnimationClip(string name, float length, bool isLooping = false) { this.name = name; this.length = length; this.isLooping = isLooping; }
+        public AnimationClip(string name, float length) { this.name = name; this.length = length; }
         public float length { get; private set; }
-        public bool isLooping { get; private set; }
     }
 
     // A controller is a set of states; each clip of the controller makes a state of its name (more can be added to `states`).
@@ -32,7 +31,7 @@ namespace UnityEngine
     {
         public RuntimeAnimatorController runtimeAnimatorController;
         public float speed = 1f;
-        public bool applyRootMotion, keepAnimatorStateOnDisable;
+        public bool applyRootMotion;
         static readonly Dictionary<int, string> hashNames = new Dictionary<int, string>();
         [NonSerialized] string state;
         [NonSerialized] float time;
@@ -77,6 +76,6 @@ namespace UnityEngine
             AnimationClip clip = state == null ? null : runtimeAnimatorController?.Clip(state);
             if (clip != null && clip.length > 0f) time += dt * speed / clip.length;
         }
-        internal override void OnEngineDisable() { if (!keepAnimatorStateOnDisable) { state = null; time = 0f; } }
+        internal override void OnEngineDisable() { state = null; time = 0f; }
     }
 }

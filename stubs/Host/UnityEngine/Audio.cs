@@ -9,13 +9,10 @@ namespace UnityEngine
     public class AudioClip : Object
     {
         public float length { get; private set; }
-        public int samples { get; private set; }
-        public int channels { get; private set; }
         public int frequency { get; private set; }
-        public AudioClip(string name, float length, int frequency = 44100, int channels = 1) // stand-in-only
+        public AudioClip(string name, float length, int frequency = 44100) // stand-in-only
         {
-            this.name = name; this.length = length; this.frequency = frequency; this.channels = channels;
-            samples = (int)Math.Round(length * frequency);
+            this.name = name; this.length = length; this.frequency = frequency;
         }
     }
 

@@ -43,7 +43,6 @@ namespace UnityEngine
         public static void RunFrame(float dt = 1f / 60f)
         {
             Time.frameCount++;
-            Time.unscaledDeltaTime = dt;
             Time.unscaled += dt;
             float frameDelta = dt * Time.timeScale;
             Time.deltaTime = frameDelta;
@@ -60,20 +59,18 @@ namespace UnityEngine
             while (fixedAccumulator >= Time.fixedDeltaTime - 1e-6)
             {
                 fixedAccumulator -= Time.fixedDeltaTime;
-                Time.fixedTime += Time.fixedDeltaTime;
                 Time.deltaTime = Time.fixedDeltaTime;
                 Broadcast("FixedUpdate");
                 Physics.Step();
-                foreach (Coroutine c in routines.ToArray()) if (!c.done && c.waitFixed && c.owner.Live) c.Step();
                 Time.deltaTime = frameDelta;
             }
 
             Broadcast("Update");
             foreach (Coroutine c in routines.ToArray())
             {
-                if (c.done || c.waitFixed || c.lastFrame == Time.frameCount) continue;
+                if (c.done || c.lastFrame == Time.frameCount) continue;
                 if (!c.owner.Live) { c.done = true; continue; }
-                if (Time.timeAsDouble + 1e-6 < c.resumeAt || (c.waitFor != null && !c.waitFor.done)) continue;
+                if (Time.timeAsDouble + 1e-6 < c.resumeAt) continue;
                 c.Step();
             }
             routines.RemoveAll(c => c.done);
@@ -213,8 +210,6 @@ namespace UnityEngine
         public static float time => (float)now;
         public static double timeAsDouble => now;
         public static float deltaTime { get; internal set; }
-        public static float unscaledDeltaTime { get; internal set; }
-        public static float fixedTime { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }

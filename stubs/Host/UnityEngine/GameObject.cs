@@ -11,7 +11,6 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         internal bool active = true, isAsset, dontDestroy;
         public int layer;
-        public string tag = "Untagged";
         public Transform transform { get; }
 
         public GameObject(string name, params Type[] components)
@@ -55,9 +54,6 @@ namespace UnityEngine
                 Debug.LogWarning($"Can't add component '{t.Name}' to {name} because such a component is already added.");
                 return null;
             }
-            foreach (RequireComponent r in t.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (Type need in new[] { r.m_Type0, r.m_Type1, r.m_Type2 })
-                    if (need != null && GetComponent(need) == null) AddComponent(need);
             Component c = Attach(t);
             EngineLoop.SyncComponent(c);
             return c;
@@ -128,7 +124,6 @@ namespace UnityEngine
 
     public class YieldInstruction { }
     public sealed class WaitForSeconds : YieldInstruction { internal readonly float seconds; public WaitForSeconds(float seconds) { this.seconds = seconds; } }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
 
     // A running coroutine: a stack of nested IEnumerators and what the top one waits for.
     public sealed class Coroutine : YieldInstruction
@@ -137,16 +132,13 @@ namespace UnityEngine
         internal readonly IEnumerator root;
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal double resumeAt;
-        internal Coroutine waitFor;
         internal int lastFrame;
-        internal bool done, waitFixed;
+        internal bool done;
         internal Coroutine(MonoBehaviour owner, IEnumerator root) { this.owner = owner; this.root = root; stack.Push(root); }
 
         internal void Step()
         {
             lastFrame = Time.frameCount;
-            waitFor = null;
-            waitFixed = false;
             while (!done && stack.Count > 0)
             {
                 IEnumerator top = stack.Peek();
@@ -157,15 +149,11 @@ namespace UnityEngine
                 switch (top.Current)
                 {
                     case WaitForSeconds w: resumeAt = Time.timeAsDouble + w.seconds; return;
-                    case Coroutine c: waitFor = c; return;
-                    case WaitForFixedUpdate _: waitFixed = true; return;
                     case IEnumerator e: stack.Push(e); continue;
                     default: return; // null, WaitForEndOfFrame and the rest: next frame
                 }
             }
             done = true;
-            foreach (Coroutine w in EngineLoop.routines.ToArray()) // whoever yielded this coroutine goes on at once
-                if (w.waitFor == this && !w.done && w.owner.Live) w.Step();
         }
     }
 }

@@ -198,17 +198,6 @@ namespace UnityEngine
         public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public Color(float r, float g, float b) : this(r, g, b, 1f) { }
         public static Color red => new Color(1, 0, 0);
-        public static Color operator +(Color x, Color y) => new Color(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
-        public static Color operator -(Color x, Color y) => new Color(x.r - y.r, x.g - y.g, x.b - y.b, x.a - y.a);
-        public static Color operator *(Color x, Color y) => new Color(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
-        public static Color operator *(Color x, float d) => new Color(x.r * d, x.g * d, x.b * d, x.a * d);
-        public static Color operator *(float d, Color x) => x * d;
-        public static Color operator /(Color x, float d) => new Color(x.r / d, x.g / d, x.b / d, x.a / d);
-        public static bool operator ==(Color x, Color y) => x.r == y.r && x.g == y.g && x.b == y.b && x.a == y.a;
-        public static bool operator !=(Color x, Color y) => !(x == y);
-        public override bool Equals(object o) => o is Color c && this == c;
-        public override int GetHashCode() => HashCode.Combine(r, g, b, a);
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
     }
 
     public struct Bounds
@@ -228,12 +217,11 @@ namespace UnityEngine
 
     public struct LayerMask
     {
-        // Fixed layer table: Unity's built-in layers and the game's (see the shared contract).
+        // Fixed layer table: the layers callers name, at Unity's and the game's indices (see the shared contract).
         static readonly string[] names =
         {
-            "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "Player", "PhysGrabObject",
-            "PhysGrabObjectCart", "PhysGrabObjectHinge", "Enemy", "StaticGrabObject", "HurtCollider", "Triggers",
-            "CollisionCheck", "RoomVolume", "NavmeshOnly", "PlayerOnlyCollision", "PlayerVisuals",
+            "Default", "", "", "", "", "", "", "", "Player", "PhysGrabObject",
+            "PhysGrabObjectCart", "PhysGrabObjectHinge", "Enemy", "StaticGrabObject", "HurtCollider",
         };
         int m_Mask;
         public int value { get => m_Mask; set => m_Mask = value; }

@@ -5,7 +5,7 @@ namespace UnityEngine.AI
 {
     public class NavMeshAgent : Behaviour
     {
-        public float speed = 3.5f, angularSpeed = 120f, acceleration = 8f, stoppingDistance;
+        public float speed = 3.5f, acceleration = 8f, stoppingDistance;
         public bool updatePosition = true, updateRotation = true;
         [NonSerialized] public bool isStopped;
         [NonSerialized] Vector3 target;
@@ -26,7 +26,6 @@ namespace UnityEngine.AI
             float step = Math.Min(speed * dt, dist - stoppingDistance);
             v = d / dist * (step / dt);
             if (updatePosition) transform.position += d / dist * step;
-            if (updateRotation) transform.rotation = Quaternion.RotateTowards(transform.rotation, Quaternion.LookRotation(d), angularSpeed * dt);
         }
         internal override void OnEngineDisable() => v = Vector3.zero;
     }

@@ -83,7 +83,7 @@ namespace UnityEngine
 
         static GameObject CloneTree(GameObject src, Dictionary<Object, Object> map)
         {
-            var g = new GameObject(src.name) { layer = src.layer, tag = src.tag, active = src.active };
+            var g = new GameObject(src.name) { layer = src.layer, active = src.active };
             map[src] = g;
             map[src.transform] = g.transform;
             g.transform.localPosition = src.transform.localPosition;

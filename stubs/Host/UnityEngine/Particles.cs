@@ -8,15 +8,13 @@ namespace UnityEngine
     public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
     public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, Circle = 10, Edge = 12 }
     public enum ParticleSystemEmitterVelocityMode { Transform = 0, Rigidbody = 1, Custom = 2 }
-    public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
 
     public sealed class ParticleSystem : Component
     {
         public struct MinMaxCurve
         {
-            public ParticleSystemCurveMode mode;
-            public float constantMin, constantMax;
-            public MinMaxCurve(float constant) { mode = ParticleSystemCurveMode.Constant; constantMin = constantMax = constant; }
+            public float constantMax;
+            public MinMaxCurve(float constant) { constantMax = constant; }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
 
@@ -57,7 +55,7 @@ namespace UnityEngine
         }
 
         [SerializeField] internal float duration = 5f, shapeRadius = 1f, simulationSpeed = 1f;
-        [SerializeField] internal bool loop = true, playOnAwake = true, emissionEnabled = true;
+        [SerializeField] internal bool loop = true, playOnAwake = true;
         [SerializeField] internal MinMaxCurve startLifetime = 5f, startSpeed = 5f, startSize = 1f, gravityModifier = 0f, rateOverTime = 10f;
         [SerializeField] internal int maxParticles = 1000;
         [SerializeField] internal ParticleSystemSimulationSpace simulationSpace;
@@ -76,8 +74,8 @@ namespace UnityEngine
         [NonSerialized] bool playing, emitting;
         [NonSerialized] float elapsed, emitDebt;
         [NonSerialized] readonly List<double> deaths = new List<double>();
-        // Stand-in-only: how many times Play started it, and how many particles it ever emitted.
-        [NonSerialized] public int playCount, emittedCount;
+        // Stand-in-only: how many times Play started it.
+        [NonSerialized] public int playCount;
 
         public bool isPlaying => playing;
         public int particleCount => deaths.Count;
@@ -99,7 +97,7 @@ namespace UnityEngine
         }
         public void Emit(int count)
         {
-            for (int i = 0; i < count && deaths.Count < maxParticles; i++) { deaths.Add(Time.timeAsDouble + startLifetime.constantMax); emittedCount++; }
+            for (int i = 0; i < count && deaths.Count < maxParticles; i++) deaths.Add(Time.timeAsDouble + startLifetime.constantMax);
         }
 
         internal void Advance(float dt)
@@ -111,13 +109,10 @@ namespace UnityEngine
         void Simulate(float dt)
         {
             elapsed += dt * simulationSpeed;
-            if (emissionEnabled)
-            {
-                emitDebt += rateOverTime.constantMax * dt * simulationSpeed;
-                int n = (int)emitDebt;
-                emitDebt -= n;
-                Emit(n);
-            }
+            emitDebt += rateOverTime.constantMax * dt * simulationSpeed;
+            int n = (int)emitDebt;
+            emitDebt -= n;
+            Emit(n);
             if (!loop && elapsed >= duration) emitting = false;
         }
         internal override void OnEngineEnable() { if (playOnAwake) Play(false); }

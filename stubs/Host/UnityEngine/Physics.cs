@@ -54,13 +54,12 @@ namespace UnityEngine
     {
         public Vector3 center;
         public float radius = 0.5f, height = 2f;
-        public int direction = 1; // 0 = X, 1 = Y, 2 = Z
         public override Bounds bounds
         {
             get
             {
                 Vector3 axis = Vector3.zero;
-                axis[direction] = Math.Max(0f, height * 0.5f - radius);
+                axis.y = Math.Max(0f, height * 0.5f - radius);
                 float r = radius * MaxScale;
                 var b = new Bounds(transform.TransformPoint(center + axis), Vector3.one * (2f * r));
                 b.Encapsulate(new Bounds(transform.TransformPoint(center - axis), Vector3.one * (2f * r)));
