@@ -19,7 +19,6 @@ public class EnemyNavMeshAgent : MonoBehaviour
     {
         if (Agent == null) Agent = GetComponent<NavMeshAgent>();
         if (Agent == null) Agent = gameObject.AddComponent<NavMeshAgent>();
-        Agent.updateRotation = false;
         Agent.speed = DefaultSpeed;
         defaultAcceleration = Agent.acceleration;
     }

@@ -6,7 +6,6 @@ namespace UnityEngine.AI
     public class NavMeshAgent : Behaviour
     {
         public float speed = 3.5f, acceleration = 8f, stoppingDistance;
-        public bool updatePosition = true, updateRotation = true;
         [NonSerialized] public bool isStopped;
         [NonSerialized] Vector3 target;
         [NonSerialized] bool hasTarget;
@@ -25,7 +24,7 @@ namespace UnityEngine.AI
             if (isStopped || !hasTarget || dist <= Math.Max(stoppingDistance, 1e-3f) || dt <= 0f) { v = Vector3.zero; return; }
             float step = Math.Min(speed * dt, dist - stoppingDistance);
             v = d / dist * (step / dt);
-            if (updatePosition) transform.position += d / dist * step;
+            transform.position += d / dist * step;
         }
         internal override void OnEngineDisable() => v = Vector3.zero;
     }
