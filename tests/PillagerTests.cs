@@ -230,8 +230,9 @@ namespace Illagers.Tests
                 e.Invoke(plain.anim, null);
                 Assert.Single(Sound.Played);
             }
+            Sound.Played.Clear();
             plain.anim.EventHurt(); // the Evoker's own mute
-            Assert.Equal(2, Sound.Played.Count);
+            Assert.Single(Sound.Played);
 
             var crate = new GameObject("Crate") { layer = LayerMask.NameToLayer("PhysGrabObject") }.AddComponent<PhysGrabObject>();
             crate.gameObject.AddComponent<BoxCollider>().transform.position = Vector3.up;
