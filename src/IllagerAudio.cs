@@ -31,9 +31,9 @@ namespace Illagers
             {
                 Plugin.Log?.LogWarning("[Illagers] 原版 Sound 播放失败，已退回 PlayClipAtPoint（听感会略有差异）："
                                        + ex.Message);
-                // The fallback runs after any exception from the Sound path. Only the clip and
-                // position carry over.
-                AudioSource.PlayClipAtPoint(clip, position);
+                // The fallback runs after any exception from the Sound path. The clip, position
+                // and volume carry over.
+                AudioSource.PlayClipAtPoint(clip, position, volume);
             }
         }
     }

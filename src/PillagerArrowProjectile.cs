@@ -336,7 +336,9 @@ namespace Illagers
                 _hits.Add(new HitInfo
                 {
                     Collider = h.collider,
-                    Point = h.point,
+                    // A sweep that starts inside a collider reports it at distance 0 with no
+                    // usable point; it gets the same point as its overlap entry.
+                    Point = h.distance > 0f ? h.point : h.collider.ClosestPointOnBounds(origin),
                     Distance = h.distance,
                 });
             }

@@ -954,6 +954,11 @@ namespace Illagers
                 CancelRound("弩口与目标重合");
                 return false;
             }
+            if (!MuzzlePathClear(muzzle, aimPoint, fresh, out string blocker))
+            {
+                CancelRound($"目标被遮挡：{blocker}");
+                return false;
+            }
 
             Vector3 raw = toTarget / dist;
             // 无水平分量时方向任意（G5 第 3 条反模式）：取躯干朝向的水平投影补位。

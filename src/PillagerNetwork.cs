@@ -344,9 +344,10 @@ namespace Illagers
                 return;
             }
             bool isHost = IsAuthority();
-            // Example: view 1001 and raw shot 7 give 1001 * 100003 + 7 = 100103010. RaiseHit later
-            // looks up _hostShots by this composed id, not by the raw one.
-            int shotId = ComposeShotId(ownerViewId, rawShotId);
+            // Example: view 1001, generation 3 and raw shot 7 give (1001 * 100003 + 7) * 1009 + 3,
+            // wrapping in int arithmetic. RaiseHit later looks up _hostShots by this composed id,
+            // not by the raw one, so a respawned shooter's reused raw ids get entries of their own.
+            int shotId = ComposeShotId(ownerViewId, spawnGeneration, rawShotId);
             arrow.BindShooter(ResolveShooterRoot(ownerViewId));
             arrow.Initialize(shotId, origin, direction, speed, lifeSeconds, enemyIndex, isHost);
             _active[key] = arrow;
@@ -450,9 +451,9 @@ namespace Illagers
             return ownerViewId + ":" + spawnGeneration + ":" + rawShotId;
         }
 
-        private static int ComposeShotId(int ownerViewId, int rawShotId)
+        private static int ComposeShotId(int ownerViewId, int spawnGeneration, int rawShotId)
         {
-            return ownerViewId * 100003 + rawShotId;
+            return (ownerViewId * 100003 + rawShotId) * 1009 + spawnGeneration;
         }
 
         private static void MarkFinished(string key)

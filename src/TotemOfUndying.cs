@@ -304,15 +304,15 @@ namespace Illagers
                     // 3D 化：有距离衰减与遮挡
                     SpatialBlend = 1f,
                 };
-                // If this throws, the catch falls back to PlayClipAtPoint with the same clip and
-                // position.
+                // If this throws, the catch falls back to PlayClipAtPoint with the same clip,
+                // position and volume.
                 sound.Play(effectPosition, 1f, 1f, 1f, 1f);
                 Plugin.Debug($"[Totem] 复活音效播放：路径=原版 Sound.Play，clip={clip.name}，时长 {clip.length:F2}s，位置={effectPosition}。");
             }
             catch (Exception e)
             {
                 Plugin.Log?.LogWarning("[Totem] 原版 Sound 播放失败，已退回 PlayClipAtPoint（听感会略有差异）：" + e.Message);
-                AudioSource.PlayClipAtPoint(clip, effectPosition, 1f);
+                AudioSource.PlayClipAtPoint(clip, effectPosition, 0.5f);
             }
         }
 

@@ -167,6 +167,23 @@ namespace Illagers.Tests
         }
 
         [Fact]
+        public void WallBetweenAtTheShotCancelsTheRoundAndKeepsTheBolt()
+        {
+            var player = Level();
+            var wall = new GameObject("Wall").AddComponent<BoxCollider>();
+            wall.size = new Vector3(4f, 4f, 0.2f);
+            wall.transform.position = Z(3f);
+            var pillager = Engaged(player, 6f, State.Throwing, 4.5f).GetComponent<PillagerBehaviour>();
+            Assert.Empty(Raised("_shotEvent"));
+            Assert.Equal(PillagerWeaponPhase.Ready, pillager.Phase);
+
+            Object.Destroy(wall.gameObject);
+            EngineLoop.RunSeconds(1f);
+            Assert.Equal(1, pillager.ShotSequence);
+            Assert.Equal(60, player.playerHealth.health);
+        }
+
+        [Fact]
         public void ShotAtATargetHighAboveIsClampedTo30DegreesAndFliesAtMost3Seconds()
         {
             var player = Level();

@@ -127,6 +127,7 @@ namespace Illagers.Tests
             var health = vex.Enemy.GetComponent<EnemyHealth>();
             health.OverrideDamageResistance(0.9f, 100f);
             var seen = new List<int>();
+            EngineLoop.RunSeconds(0.5f); // read between ticks: each tick lands on a whole second of age
             for (int second = 1; second <= 25; second++)
             {
                 EngineLoop.RunSeconds(1f);

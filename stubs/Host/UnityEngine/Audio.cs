@@ -51,7 +51,6 @@ namespace UnityEngine
         }
         public void Stop() { playing = null; oneShotsEndAt = double.NegativeInfinity; }
 
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position) => PlayClipAtPoint(clip, position, 1f);
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume)
         {
             var go = new GameObject("One shot audio");
