@@ -69,7 +69,7 @@ namespace Illagers.Tests
             float firstHitAt = Time.time;
 
             Assert.Equal(60, NextHit(player));
-            Assert.Equal(VindicatorTuning.AttackIntervalSeconds + 0.25f, Time.time - firstHitAt, 1);
+            Assert.Equal(VindicatorTuning.AttackIntervalSeconds + 0.25f, Time.time - firstHitAt, 2);
             Assert.Equal(10f, player.lastImpulse.magnitude, 3);
             Assert.False(player.tumble.isTumbling);
 
