@@ -9,14 +9,14 @@ using UnityEngine.Events;
 namespace Illagers
 {
     /// <summary>
-    /// 唤魔者（Evoker）控制流程（设计.md G5）：
+    /// 唤魔者（Evoker）控制流程：
     ///
     ///   无目标 ──接敌──▶ 首次施法必须是召唤 ──▶ 空档 ──▶ 施法表现（1s）
     ///        ──▶ 释放 ──▶ 冷却 ──▶ 优先级决议（两者都就绪时取较早就绪者）
     ///        ──▶ 再入空档 ──▶ …… ──▶ 目标丢失 / 门控失效 ──▶ 取消未释放的施法
     ///        ──▶ 本组件自己按 1.17s 补退场
     ///
-    /// 与 <see cref="PillagerBehaviour"/>（G3）一样采用"本组件自己收尾"的架构：
+    /// 与 <see cref="PillagerBehaviour"/>一样采用"本组件自己收尾"的架构：
     /// 施法状态、视觉映射与退场都在这里收口。
     ///
     /// 保留的原版系统：EnemyBombThrower（是否进入投弹态）、
@@ -25,7 +25,7 @@ namespace Illagers
     public sealed class EvokerBehaviour : MonoBehaviour
     {
         // ------------------------------------------------------------------
-        // 引用（G1 第 7 条 / G5 第 7 条）
+        // 引用
         // ------------------------------------------------------------------
 
         [Header("引用（G1 第 7 条 / G5 第 7 条）")]
@@ -57,7 +57,7 @@ namespace Illagers
         private const float MovingSpeedThreshold = 0.1f;
 
         // ------------------------------------------------------------------
-        // 待机语音（G1 第 1 条：IdleLoop，4-7s）
+        // 待机语音（IdleLoop，4-7s）
         // ------------------------------------------------------------------
         private const float IdleVoiceIntervalMin = 4f;
         private const float IdleVoiceIntervalMax = 7f;
@@ -68,7 +68,7 @@ namespace Illagers
         private const float DespawnDelay = 1.17f;
 
         // ------------------------------------------------------------------
-        // 自定义地面采样口径（G5-T1/T2/T3/T5）
+        // 自定义地面采样口径
         // ------------------------------------------------------------------
 
         /// <summary>采样从"基准 Y + 1.5m"处向下投射。</summary>
@@ -80,7 +80,7 @@ namespace Illagers
         /// <summary>候选面 normal.y 下限。</summary>
         private const float MinSupportNormalY = 0.5f;
 
-        /// <summary>占用检测半径（G5-T3）。</summary>
+        /// <summary>占用检测半径。</summary>
         private const float OccupancyRadius = 0.15f;
         /// <summary>地面高度以上 0.5m 处做球形占用检测。</summary>
         private const float OccupancyProbeHeight = 0.5f;
@@ -97,7 +97,7 @@ namespace Illagers
         // 阵型参数
         // ------------------------------------------------------------------
 
-        /// <summary>直线阵型第一根地刺离施法者的间隔（G5-H3）。</summary>
+        /// <summary>直线阵型第一根地刺离施法者的间隔。</summary>
         private const float LineStartOffset = 1f;
 
         /// <summary>诊断刷屏上限（自己节流）。</summary>
@@ -121,7 +121,7 @@ namespace Illagers
         private EvokerSpell _currentSpell = EvokerSpell.None;
 
         // ------------------------------------------------------------------
-        // 初始化与代际（G5-P1）
+        // 初始化与代际
         // ------------------------------------------------------------------
         private bool _initDone;
         private bool _initOk;
@@ -280,7 +280,7 @@ namespace Illagers
                 // neither, every RPC send in this class is skipped.
                 _photonView = (_enemy.PhotonView != null) ? _enemy.PhotonView : GetComponent<PhotonView>();
 
-                // ---- 地刺：按 Prefab 是否拖引用独立判定（G5-B2）。
+                // ---- 地刺：按 Prefab 是否拖引用独立判定。
                 _fangAvailable = FangPrefab != null;
                 if (_fangAvailable)
                     EvokerNetwork.SetFangPrefab(FangPrefab);
@@ -628,9 +628,9 @@ namespace Illagers
         }
 
         /// <summary>
-        /// G5 施法决议。
+        /// 施法决议。
         ///
-        /// 首次施法必须是召唤；之后哪个就绪用哪个，都就绪取较早就绪者（第 8 条）。
+        /// 首次施法必须是召唤；之后哪个就绪用哪个，都就绪取较早就绪者。
         /// 门控失效本次不起手，下一帧继续判定。
         /// </summary>
         private EvokerSpell SelectSpell(float now)
@@ -662,7 +662,7 @@ namespace Illagers
             // Example: summon ready at 12.0 and fang at 9.0, both passed at 13.0, picks fang.
             // Equal ready times pick summon.
             if (summonReady && fangReady)
-                return _fangReadyAt < _summonReadyAt ? EvokerSpell.Fang : EvokerSpell.Summon;   // 第 8 条：较早就绪者
+                return _fangReadyAt < _summonReadyAt ? EvokerSpell.Fang : EvokerSpell.Summon;   // 较早就绪者
             if (summonReady) return EvokerSpell.Summon;
             if (fangReady) return EvokerSpell.Fang;
             return EvokerSpell.None;
@@ -679,7 +679,7 @@ namespace Illagers
             float gapDuration = _castSequence == 0 ? 0f : EvokerTuning.PreCastGap;
             // This 1s must match castDuration in CastNormalizedTime, which maps the cast animation
             // onto it.
-            float castDuration = 1f;
+            float castDuration = EvokerTuning.CastDuration;
 
             _currentSpell = spell;
             _phase = EvokerCastPhase.Gap;
@@ -762,7 +762,7 @@ namespace Illagers
         }
 
         // ------------------------------------------------------------------
-        // 释放：召唤（G5-T5）
+        // 释放：召唤
         // ------------------------------------------------------------------
 
         /// <summary>
@@ -789,7 +789,7 @@ namespace Illagers
             {
                 // 召唤批次带上当前代际。
                 summoned = EvokerSummons.SummonBatch(_parent, SummonPoints,
-                    3, _spawnGeneration);
+                    EvokerTuning.SummonCount, _spawnGeneration);
             }
             catch (Exception e)
             {
@@ -802,18 +802,18 @@ namespace Illagers
             if (summoned <= 0)
             {
                 WarnThrottled(ref _lastSummonWarnAt,
-                    $"[Evoker] 召唤失败：SummonBatch 返回 {summoned}（期望 {3}）。" +
+                    $"[Evoker] 召唤失败：SummonBatch 返回 {summoned}（期望 {EvokerTuning.SummonCount}）。" +
                     "首次标记与 CD 都不消耗，会限频重试。");
                 return false;
             }
 
-            Plugin.Debug($"[Evoker] 召唤成功 {summoned}/{3} 只恼鬼" +
+            Plugin.Debug($"[Evoker] 召唤成功 {summoned}/{EvokerTuning.SummonCount} 只恼鬼" +
                          $"（代次 {_spawnGeneration}）");
             return true;
         }
 
         // ------------------------------------------------------------------
-        // 释放：地刺阵型（G5-B2/B3/B5 + H3）
+        // 释放：地刺阵型
         // ------------------------------------------------------------------
 
         /// <summary>
@@ -864,7 +864,7 @@ namespace Illagers
             float distance = Vector3.Distance(casterHoriz, targetHoriz);
             // This distance is horizontal only. A target 2m away horizontally but on another floor
             // still gets the ring pattern.
-            if (distance <= 3f)
+            if (distance <= EvokerTuning.NearFormationRange)
                 BuildCircle(casterHoriz, baseYaw, groundLevelY, shots, ref skipped);
             else
                 BuildLine(casterHoriz, targetHoriz, forwardHoriz, groundLevelY, shots, ref skipped);
@@ -875,7 +875,7 @@ namespace Illagers
                 Plugin.Debug($"[Evoker] 地刺批次：跳过 {skipped} 个候选点（无地面 {detail}），保留原序号与延迟");
                 WarnThrottled(ref _lastGroundWarnAt,
                     $"[Evoker] 地刺批次有 {skipped} 个点没生成（无地面 {detail}），已跳过。" +
-                    $"高差那一档的阈值是 {2.5f:F1}m；" +
+                    $"高差那一档的阈值是 {EvokerTuning.FangGroundHeightTolerance:F1}m；" +
                     $"墙内那一档由 OccupancyRadius 控制。" +
                     $"若整批都被跳过，检查 Scene 里地面层与采样搜索区间。");
             }
@@ -914,13 +914,13 @@ namespace Illagers
             }
 
             Plugin.Debug($"[Evoker] 地刺释放#{_castSequence + 1}：{shots.Count} 根" +
-                         $"（{(distance <= 3f ? "圆阵" : "直线")}，距离 {distance:F2}m，" +
-                         $"首延迟 {0.5f:F2}s）");
+                         $"（{(distance <= EvokerTuning.NearFormationRange ? "圆阵" : "直线")}，距离 {distance:F2}m，" +
+                         $"首延迟 {EvokerTuning.FangDelay:F2}s）");
             return true;
         }
 
         /// <summary>
-        /// 圆阵（G5 第 5 条）：第一环 6 根、半径 2m，从基准角正方向排布；
+        /// 圆阵：第一环 6 根、半径 2m，从基准角正方向排布；
         /// 第二环 10 根、半径 3m，从基准角反方向排布。两环共最多 16 根。
         /// </summary>
         private void BuildCircle(Vector3 center, float baseYaw, float groundLevelY,
@@ -931,9 +931,9 @@ namespace Illagers
             // follows the inner one in the delay sequence.
             int idx = 0;
             // 第一环：正方向、半径 2m、6 根
-            idx = AppendRing(center, baseYaw, 6, 2f, 1f, idx, groundLevelY, shots, ref skipped);
+            idx = AppendRing(center, baseYaw, EvokerTuning.InnerRingCount, EvokerTuning.InnerRingRadius, 1f, idx, groundLevelY, shots, ref skipped);
             // 第二环：负方向、半径 3m、10 根
-            AppendRing(center, baseYaw, 10, 3f, -1f, idx, groundLevelY, shots, ref skipped);
+            AppendRing(center, baseYaw, EvokerTuning.OuterRingCount, EvokerTuning.OuterRingRadius, -1f, idx, groundLevelY, shots, ref skipped);
         }
 
         /// <summary>
@@ -951,19 +951,19 @@ namespace Illagers
             // Example: 6 fangs give 60° steps and 10 fangs give 36° steps. With direction -1, the
             // second ring runs the other way around.
             float stepDeg = 360f / count;
-            int output = startIndex;
+            int index = startIndex;
 
-            for (int i = 0; i < count; i++, output++)
+            for (int i = 0; i < count; i++, index++)
             {
                 float angle = baseYaw + direction * stepDeg * i;
                 Vector3 horizontalPoint = center + DirOfYaw(angle) * radius;
-                TryAddFang(horizontalPoint, groundLevelY, angle, output, shots, ref skipped);
+                TryAddFang(horizontalPoint, groundLevelY, angle, index, shots, ref skipped);
             }
-            return output;
+            return index;
         }
 
         /// <summary>
-        /// 直线阵型（G5 第 5 条）：从施法者前方 1m 起，朝目标方向到 15m 处，均匀 16 个点。
+        /// 直线阵型：从施法者前方 1m 起，朝目标方向到 15m 处，均匀 16 个点。
         /// 目标恰在正上/下方时退回施法者朝向，终点取 4m。
         /// 每个点单独做地面采样。
         /// </summary>
@@ -983,12 +983,12 @@ namespace Illagers
             else
             {
                 direction = toTarget.normalized;
-                end = casterHoriz + direction * 15f;
+                end = casterHoriz + direction * EvokerTuning.FarReachMeters;
             }
 
             Vector3 lineStart = casterHoriz + direction * LineStartOffset;
 
-            int count = 16;
+            int count = EvokerTuning.LineFangCount;
             for (int i = 0; i < count; i++)
             {
                 // With 16 points from 1m to 15m, t steps by 1/15, so points sit 14/15 ≈ 0.93m
@@ -1035,14 +1035,14 @@ namespace Illagers
             // timing.
             shots.Add(new EvokerFangShot
             {
-                Delay = 0.5f + index * 0.05f,
+                Delay = EvokerTuning.FangDelay + index * EvokerTuning.FangInterval,
                 Position = ground,
                 Yaw = yaw
             });
         }
 
         // ------------------------------------------------------------------
-        // 地面过滤候选（G5 第 3 条）
+        // 地面过滤候选
         // ------------------------------------------------------------------
 
         /// <summary>
@@ -1104,7 +1104,7 @@ namespace Illagers
                 // 玩家、敌人与物理抓取物不算支撑面
                 if (IsMovableEntityCollider(c)) continue;
 
-                // 落点占用检测（T3）：地面高度以上 0.5m 做球形占用
+                // 落点占用检测：地面高度以上 0.5m 做球形占用
                 if (IsBlockedAt(hit.point, c)) { blockedFiltered++; continue; }
 
                 // Valid hits are compacted into the front of the same buffer. This works because
@@ -1181,8 +1181,8 @@ namespace Illagers
                 return false;
             }
 
-            // 高差 2.5m 硬跳过（G5 第 5 条）
-            if (bestDelta >= 2.5f)
+            // 高差 2.5m 硬跳过
+            if (bestDelta >= EvokerTuning.FangGroundHeightTolerance)
             {
                 // Example: base 0 with the closest surface at -2.6 gives a delta of 2.6, so the
                 // point is skipped. The ray reaches 3m below the base, so deltas between 2.5 and 3
@@ -1354,7 +1354,7 @@ namespace Illagers
         {
             get
             {
-                float castDuration = 1f;   // 施法段固定 1s
+                float castDuration = EvokerTuning.CastDuration;   // 施法段固定 1s
                 if (castDuration <= 0f) return 0f;
                 // Example: 0.25s remaining gives a normalized time of 0.75. While more than 1s
                 // remains, the value stays at 0.
@@ -1364,7 +1364,7 @@ namespace Illagers
         }
 
         // ------------------------------------------------------------------
-        // 待机语音（G1 第 1 条：IdleLoop）
+        // 待机语音（IdleLoop）
         // ------------------------------------------------------------------
         private void UpdateIdleVoice(float dt)
         {
@@ -1500,7 +1500,7 @@ namespace Illagers
         }
 
         // ------------------------------------------------------------------
-        // 血量事件：受击 + 死亡（G1 第 6 条）
+        // 血量事件：受击 + 死亡
         // ------------------------------------------------------------------
         private void BindHealthEvents()
         {
@@ -1548,7 +1548,7 @@ namespace Illagers
             }
         }
         // ------------------------------------------------------------------
-        // 视野配置核对（G2）
+        // 视野配置核对
         // ------------------------------------------------------------------
         /// <summary>
         /// 核对 prefab 上的视野 Dot：仍为负数（全向感知）时发警告，否则只记调试日志。
@@ -1587,7 +1587,7 @@ namespace Illagers
         // ------------------------------------------------------------------
         // 原版近身攻击碰撞体关闭
         // ------------------------------------------------------------------
-        /// <summary>关闭身体上的原版近身攻击碰撞器（G1 第 4 条）：
+        /// <summary>关闭身体上的原版近身攻击碰撞器：
         /// 从 EnemyParent 起扫描全部 HurtCollider，组件、节点与同一节点上的 Collider 一并关闭。</summary>
         private void DisableLegacyHurtCollider()
         {

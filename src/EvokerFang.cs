@@ -7,14 +7,14 @@ namespace Illagers
 {
     /// <summary>
     /// 失牙唤魔者的「伸缩地刺」——生成后的视觉 / 时间线 / 伤害行为载体。
-    /// 设计文档：顶层/design/专用怪合成设计.md#G5 唤魔者「伸缩地刺」。
+    /// 唤魔者「伸缩地刺」。
     ///
     /// 同时承载两件过去不属于「行为」、却关系到这个生物演出稳定性的职责：
     ///   - <see cref="VisualRoot"/> 是模型实例的根：闭合 → 升起 → 收回 的运动挂在它身上，
-    ///     而不是挂在带着碰撞体和地方裂化状态的地形物体上（G5 第 2 条）。
+    ///     而不是挂在带着碰撞体和地方裂化状态的地形物体上。
     ///   - <see cref="AudioSource"/> 是地刺<b>自己</b>的音源：本根只靠世界坐标自保，
     ///     不再向施法者兜底要音频源——施法者倒地、被移出或解除 AI 都不能让它静音或崩掉
-    ///     （G5 第 5 条「地逼/地刺声音挂自身，不依赖施法者存活」）。
+    ///     （「地逼/地刺声音挂自身，不依赖施法者存活」）。
     /// </summary>
     public sealed class EvokerFang : MonoBehaviour
     {
@@ -47,11 +47,11 @@ namespace Illagers
 
         private readonly HashSet<Component> _hitTargets = new HashSet<Component>();
         private bool _configured;
-        private bool _authoritative;             // 仅权威实例判定伤害（G5 第 4 条）
+        private bool _authoritative;             // 仅权威实例判定伤害
         private int _index;
-        private int _enemyIndex;                 // ↑ G5 第 4 条（重判修订）：施法者唤魔者的 enemyIndex，怪物命中归因用
+        private int _enemyIndex;                 // ↑ 施法者唤魔者的 enemyIndex，怪物命中归因用
         private float _delay;
-        private Vector3 _buriedLocal;            // ↑ E-01：用 localPosition 写入埋地 / 升起姿态（不改 transform.position）
+        private Vector3 _buriedLocal;            // ↑ 用 localPosition 写入埋地 / 升起姿态（不改 transform.position）
         private Vector3 _risenLocal;
         private bool _posesCaptured;
 
@@ -81,16 +81,16 @@ namespace Illagers
                 {
                     // ↑ **怪打怪必须能命中**：
                     // 玩家层 + 物体层取 SemiFunc.LayerMaskGetPlayersAndPhysObjects()；再 OR 上 Enemy 层（唤魔者自己就在 Enemy 层，自伤由 TryDamageEnemy 里的施法者/召唤物排除完成）。
-                    int a = SemiFunc.LayerMaskGetPlayersAndPhysObjects().value;
+                    int mask = SemiFunc.LayerMaskGetPlayersAndPhysObjects().value;
                     // If the helper yields an empty mask, the Player layer alone is used before
                     // Enemy is added.
-                    if (a == 0) a = LayerMask.GetMask("Player");
+                    if (mask == 0) mask = LayerMask.GetMask("Player");
 
-                    int enemy = LayerMask.GetMask("Enemy");
-                    if (enemy != 0)
-                        a |= enemy;
+                    int enemyMask = LayerMask.GetMask("Enemy");
+                    if (enemyMask != 0)
+                        mask |= enemyMask;
 
-                    _targetMask = a;
+                    _targetMask = mask;
                 }
 
                 return _targetMask;
@@ -126,7 +126,7 @@ namespace Illagers
             transform.rotation = Quaternion.Euler(0f, yaw, 0f);
 
             // 量升程 + 先钉死「埋地」姿态——必须在起进程之前完成，避免首帧以初始姿态显示后才被改写
-            // ↑ E-01：用 localPosition 写入（VisualRoot 与本根之间无额外变换，结果等同世界坐标）
+            // ↑ 用 localPosition 写入（VisualRoot 与本根之间无额外变换，结果等同世界坐标）
             CapturePoses();
             // The buried pose is written before the coroutine starts, so the first rendered frame
             // never shows the model at its authored pose.
@@ -151,14 +151,14 @@ namespace Illagers
             // Rise 0.25s, hold 0.4s and retract 0.3s add up to about 0.95s after the delay. Damage
             // can only land during the hold, so changing any of these durations moves the hit
             // window.
-            yield return MovePose(_buriedLocal, _risenLocal, 0.25f);
+            yield return MovePose(_buriedLocal, _risenLocal, EvokerTuning.FangRiseSeconds);
             yield return HoldWindow();
             // Emission stops before the retract starts. Particles already spawned live out their
             // lifetime and are not cut off by the sink-back.
             StopRiseParticles();  // ↑ 在 MovePose(收回) 之前止发射：残余粒子会在发射暂停后继续播到消亡，不会被收回动画截断
 
             // 3) 收回（≈0.3s → 共约 0.95s）后销毁
-            yield return MovePose(_risenLocal, _buriedLocal, 0.3f);
+            yield return MovePose(_risenLocal, _buriedLocal, EvokerTuning.FangRetractSeconds);
 
             Destroy(gameObject);
         }
@@ -197,10 +197,10 @@ namespace Illagers
             float elapsed = 0f;
             // 立刻先采一次，再逐帧持续采样至窗口结束
             SampleAndDamage();
-            while (elapsed < 0.4f)
+            while (elapsed < EvokerTuning.FangHoldSeconds)
             {
                 elapsed += Time.deltaTime;
-                if (elapsed < 0.4f) SampleAndDamage();
+                if (elapsed < EvokerTuning.FangHoldSeconds) SampleAndDamage();
                 yield return null;
             }
         }
@@ -265,7 +265,7 @@ namespace Illagers
 
             if (VisualRoot == null) return;
 
-            // E-01：记录视觉根的埋地本地位置。
+            // 记录视觉根的埋地本地位置。
             _buriedLocal = VisualRoot.localPosition;
 
             // 父链若带 Y 缩放（防御分支），把世界升程折回本地量，保证升起后**世界位置**确为升程本身。
@@ -329,7 +329,7 @@ namespace Illagers
         // ============ 伤害 ============
 
         /// <summary>
-        /// 一次伤害窗口采样：以本根上方 0.5m 为中心按伤害体积尺寸做 OverlapBox（G5 第 4 条）。
+        /// 一次伤害窗口采样：以本根上方 0.5m 为中心按伤害体积尺寸做 OverlapBox。
         /// 客户端实例不做判定。
         /// </summary>
         private void SampleAndDamage()
@@ -342,7 +342,7 @@ namespace Illagers
             {
                 // The box is anchored to the fixed root, not to VisualRoot, so the hit area does
                 // not move with the rise animation.
-                Vector3 sampleCenter = transform.position + Vector3.up * 0.5f;
+                Vector3 sampleCenter = transform.position + Vector3.up * EvokerTuning.FangHitVolumeYOffset;
                 Vector3 halfExtents = HitHalfExtents();
                 Collider[] hits = Physics.OverlapBox(
                     sampleCenter,
@@ -477,7 +477,7 @@ namespace Illagers
             // _lastHitAt is static and shared by every fang. A target struck by any fang within
             // the last 0.2s is skipped, so overlapping fangs of one cast do not stack on the same
             // frames.
-            if (_lastHitAt.TryGetValue(player, out float lastHit) && now - lastHit < 0.2f) return;
+            if (_lastHitAt.TryGetValue(player, out float lastHit) && now - lastHit < EvokerTuning.FangHitCooldownSeconds) return;
             RecordLastHit(player, now);
 
             int dmg = IllagerConfig.EvokerFangDamage.Value;
@@ -492,7 +492,7 @@ namespace Illagers
         }
 
         /// <summary>
-        /// 对怪物施放伤害——G5 第 4 条：**权威侧**用 IllagerConfig.EvokerFangDamage 造成。
+        /// 对怪物施放伤害——**权威侧**用 IllagerConfig.EvokerFangDamage 造成。
         ///
         /// Hurt(damage, hitForce) 需要一个击退方向：以**采样中心 → 怪物**
         /// 的水平方向（归一化），退化（怪物恰在中心上下）时退回世界前向。
@@ -502,7 +502,7 @@ namespace Illagers
             if (!IsEnemyHittable(enemy)) return;
             if (!_hitTargets.Add(enemy)) return;
             float now = Time.time;
-            if (_lastHitAt.TryGetValue(enemy, out float lastHit) && now - lastHit < 0.2f) return;
+            if (_lastHitAt.TryGetValue(enemy, out float lastHit) && now - lastHit < EvokerTuning.FangHitCooldownSeconds) return;
             RecordLastHit(enemy, now);
 
             Vector3 toEnemy = enemy.transform.position - sampleCenter;

@@ -128,26 +128,26 @@ namespace Illagers
 
             int fangCount = shots.Count;
             object[] payload = new object[EvokerFangPayload.ExpectedLength(fangCount)];
-            payload[0] = LevelGeneration();
-            payload[1] = casterViewId;
-            payload[2] = casterOwnerTag;
-            payload[3] = spawnGeneration;
-            payload[4] = castSequence;
-            payload[5] = fangCount;
+            payload[EvokerFangPayload.IdxLevelGeneration] = LevelGeneration();
+            payload[EvokerFangPayload.IdxCasterViewId] = casterViewId;
+            payload[EvokerFangPayload.IdxCasterOwnerTag] = casterOwnerTag;
+            payload[EvokerFangPayload.IdxSpawnGeneration] = spawnGeneration;
+            payload[EvokerFangPayload.IdxCastSequence] = castSequence;
+            payload[EvokerFangPayload.IdxFangCount] = fangCount;
             for (int i = 0; i < fangCount; i++)
             {
                 EvokerFangShot shot = shots[i];
                 // Payload layout: six header slots, then five slots per fang (delay, x, y, z,
                 // yaw). For example, fang 2 starts at slot 16.
-                int baseIndex = 6 + i * 5;
+                int baseIndex = EvokerFangPayload.HeaderCount + i * EvokerFangPayload.FieldsPerFang;
                 // Non-finite delay or yaw is sent as 0, because the receiver's TryFloat would void
                 // the whole batch over it. Positions go out raw, so a non-finite point costs only
                 // that one fang on receipt.
-                payload[baseIndex] = IsFinite(shot.Delay) ? shot.Delay : 0f;
-                payload[baseIndex + 1] = shot.Position.x;
-                payload[baseIndex + 2] = shot.Position.y;
-                payload[baseIndex + 3] = shot.Position.z;
-                payload[baseIndex + 4] = IsFinite(shot.Yaw) ? shot.Yaw : 0f;
+                payload[baseIndex + EvokerFangPayload.FangDelay] = IsFinite(shot.Delay) ? shot.Delay : 0f;
+                payload[baseIndex + EvokerFangPayload.FangX] = shot.Position.x;
+                payload[baseIndex + EvokerFangPayload.FangY] = shot.Position.y;
+                payload[baseIndex + EvokerFangPayload.FangZ] = shot.Position.z;
+                payload[baseIndex + EvokerFangPayload.FangYaw] = IsFinite(shot.Yaw) ? shot.Yaw : 0f;
             }
 
             // With RaiseAll the host gets its own event too, so the host spawns fangs through
@@ -191,8 +191,8 @@ namespace Illagers
                 return;
             }
 
-            object[] p = data.CustomData as object[];
-            if (p == null || p.Length < 6)
+            object[] payload = data.CustomData as object[];
+            if (payload == null || payload.Length < EvokerFangPayload.HeaderCount)
             {
                 WarnOnce(ref _warnedBadPayload, "[Evoker] 丢弃字段数不符的地刺批次包（协议不一致？）。");
                 return;
@@ -200,11 +200,11 @@ namespace Illagers
 
             int levelGen, casterViewId, casterOwnerTag, spawnGeneration, castSequence, fangCount;
             // A malformed header is dropped silently, without the once-per-level warning.
-            if (!TryInt(p[0], out levelGen)
-                || !TryInt(p[1], out casterViewId)
-                || !TryInt(p[2], out casterOwnerTag)
-                || !TryInt(p[3], out spawnGeneration)
-                || !TryInt(p[4], out castSequence))
+            if (!TryInt(payload[EvokerFangPayload.IdxLevelGeneration], out levelGen)
+                || !TryInt(payload[EvokerFangPayload.IdxCasterViewId], out casterViewId)
+                || !TryInt(payload[EvokerFangPayload.IdxCasterOwnerTag], out casterOwnerTag)
+                || !TryInt(payload[EvokerFangPayload.IdxSpawnGeneration], out spawnGeneration)
+                || !TryInt(payload[EvokerFangPayload.IdxCastSequence], out castSequence))
             {
                 return;
             }
@@ -223,7 +223,7 @@ namespace Illagers
 
             // fangCount must be 1..64, and the array length must match it exactly. Any extra or
             // missing slot drops the batch.
-            if (!TryInt(p[5], out fangCount) || fangCount <= 0 || fangCount > MaxFangsPerBatch || p.Length != EvokerFangPayload.ExpectedLength(fangCount))
+            if (!TryInt(payload[EvokerFangPayload.IdxFangCount], out fangCount) || fangCount <= 0 || fangCount > MaxFangsPerBatch || payload.Length != EvokerFangPayload.ExpectedLength(fangCount))
             {
                 WarnOnce(ref _warnedBadPayload, "[Evoker] 丢弃根数非法 / 长度不符的地刺批次包（协议不一致？）。");
                 return;
@@ -253,7 +253,7 @@ namespace Illagers
 
             // The whole batch is voided by a negative, over-10 s or non-finite delay, a non-finite
             // yaw, or a finite coordinate beyond the limit.
-            if (!TryParseShots(p, fangCount))
+            if (!TryParseShots(payload, fangCount))
             {
                 return; // 含非法的坐标 / 延迟 / 偏航：本批作废
             }
@@ -323,18 +323,18 @@ namespace Illagers
                 + (skipped > 0 ? "，跳过 " + skipped + " 个失效点" : "")
                 + "，权威=" + authority + "，enemyIndex=" + enemyIndex);
         }
-        private static bool TryParseShots(object[] p, int fangCount)
+        private static bool TryParseShots(object[] payload, int fangCount)
         {
             _parsedShots.Clear();
             for (int i = 0; i < fangCount; i++)
             {
-                int baseIndex = 6 + i * 5;
+                int baseIndex = EvokerFangPayload.HeaderCount + i * EvokerFangPayload.FieldsPerFang;
                 float delay, x, y, z, yaw;
-                if (!TryFloat(p[baseIndex], out delay) || delay < 0f || delay > MaxFangDelay
-                    || !TryFloatRaw(p[baseIndex + 1], out x)
-                    || !TryFloatRaw(p[baseIndex + 2], out y)
-                    || !TryFloatRaw(p[baseIndex + 3], out z)
-                    || !TryFloat(p[baseIndex + 4], out yaw)
+                if (!TryFloat(payload[baseIndex + EvokerFangPayload.FangDelay], out delay) || delay < 0f || delay > MaxFangDelay
+                    || !TryFloatRaw(payload[baseIndex + EvokerFangPayload.FangX], out x)
+                    || !TryFloatRaw(payload[baseIndex + EvokerFangPayload.FangY], out y)
+                    || !TryFloatRaw(payload[baseIndex + EvokerFangPayload.FangZ], out z)
+                    || !TryFloat(payload[baseIndex + EvokerFangPayload.FangYaw], out yaw)
                     || IsOutsideLimit(x) || IsOutsideLimit(y) || IsOutsideLimit(z))
                     return false;
 
@@ -443,9 +443,9 @@ namespace Illagers
 
                 // A tag of 1000005 means enemy index 5. It is returned only if a currently spawned
                 // enemy reports that index.
-                if (casterOwnerTag >= 1000000)
+                if (casterOwnerTag >= PillagerNetwork.FallbackOwnerTagBase)
                 {
-                    int tagIndex = casterOwnerTag - 1000000;
+                    int tagIndex = casterOwnerTag - PillagerNetwork.FallbackOwnerTagBase;
                     EnemyDirector director = EnemyDirector.instance;
                     if (director != null && director.enemiesSpawned != null)
                     {

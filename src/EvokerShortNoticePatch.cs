@@ -32,20 +32,20 @@ namespace Illagers
     /// </summary>
     internal static class BombThrowerStateTimer
     {
-        private static HarmonyLib.AccessTools.FieldRef<EnemyBombThrower, float> _ref;
+        private static AccessTools.FieldRef<EnemyBombThrower, float> _ref;
         private static bool _failed;
 
         /// <summary>
         /// Resolves once. After one failure, _failed stops retries and every later call returns
         /// null.
         /// </summary>
-        internal static HarmonyLib.AccessTools.FieldRef<EnemyBombThrower, float> Get()
+        internal static AccessTools.FieldRef<EnemyBombThrower, float> Get()
         {
             if (_failed) return null;
             if (_ref != null) return _ref;
             try
             {
-                _ref = HarmonyLib.AccessTools.FieldRefAccess<EnemyBombThrower, float>("stateTimer");
+                _ref = AccessTools.FieldRefAccess<EnemyBombThrower, float>("stateTimer");
             }
             catch (Exception ex)
             {

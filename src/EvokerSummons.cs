@@ -7,7 +7,7 @@ namespace Illagers
     /// <summary>
     /// 唤魔者的召唤与掉落：恼鬼与不死图腾的资产、网络 Prefab 注册，以及本关的召唤登记。
     ///
-    /// 恼鬼只单独注册网络 Prefab，**不**进自然刷怪池（G8 第 4 条）；召唤走 REPOLib 的 Enemies.SpawnEnemy。
+    /// 恼鬼只单独注册网络 Prefab，**不**进自然刷怪池；召唤走 REPOLib 的 Enemies.SpawnEnemy。
     /// 图腾只在主机 / 单机掉落，走 NetworkPrefabs 生成。
     /// </summary>
     internal static class EvokerSummons
@@ -71,7 +71,7 @@ namespace Illagers
             }
             record.Vexes.RemoveAll(v => v == null);
 
-            int came = 0;
+            int spawnedCount = 0;
             for (int i = 0; i < count; i++)
             {
                 Transform point = points[i % points.Length];
@@ -82,12 +82,12 @@ namespace Illagers
                 {
                     if (vex == null) continue;
                     record.Vexes.Add(vex);
-                    came++;
+                    spawnedCount++;
                 }
             }
 
-            Plugin.Debug($"[Evoker] 召唤批次：{came}/{count} 只恼鬼（代次 {spawnGeneration}，名下登记 {record.Vexes.Count} 只）");
-            return came;
+            Plugin.Debug($"[Evoker] 召唤批次：{spawnedCount}/{count} 只恼鬼（代次 {spawnGeneration}，名下登记 {record.Vexes.Count} 只）");
+            return spawnedCount;
         }
 
         /// <summary>

@@ -117,8 +117,8 @@ namespace Illagers
                 + string.Format(" / 远直线 {0} 根 {1:F0}m，分界 {2:F1}m）", LineFangCount, FarReachMeters, NearFormationRange)
                 + string.Format("，图腾掉落={0:P0}（范围×{1:F0}，复活充能 {2:F1}s）", totemChance, totemRange, TotemReviveSeconds)
                 + "，回血=按关卡月亮（" + TotemHealPreview() + "）"
-                + string.Format("，协议序（Phase/Spell）={0}/{1}/{2}", 0, 1, 2)
-                + string.Format(" · {0}/{1}/{2}", 0, 1, 2);
+                + string.Format("，协议序（Phase/Spell）={0}/{1}/{2}", (int)EvokerCastPhase.None, (int)EvokerCastPhase.Gap, (int)EvokerCastPhase.Casting)
+                + string.Format(" · {0}/{1}/{2}", (int)EvokerSpell.None, (int)EvokerSpell.Summon, (int)EvokerSpell.Fang);
         }
     }
 

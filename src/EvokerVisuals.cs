@@ -19,7 +19,7 @@ namespace Illagers
     /// </summary>
     public sealed class EvokerVisuals : MonoBehaviour
     {
-        // ==================== ① 模型（G3 第 1/2 条）====================
+        // ==================== ① 模型 ====================
         // 每个状态切一个模型 GameObject：Stand/Walk→WalkModel / Cast→CastModel。
         // 拖引用丢了只 warn、不崩。
 
@@ -43,7 +43,7 @@ namespace Illagers
         [Tooltip("**地刺**施法时播的粒子，必须与召唤那组是**不同的资产**（两个技能的起手区分就靠它）。数组语义与 SummonCastParticles 相同：也是按「一只手一个」拖进来（通常 2 个）。\n⚠\uFE0F 同上：prefab 里每一只都要 **Play On Awake = 关**，否则出生即常驻冒烟（VexVisuals.DeathBurst 踩过的坑）。留空 = 不播，静默跳过。")]
         public ParticleSystem[] FangCastParticles;
 
-        // ==================== ② 音效（G9）====================
+        // ==================== ② 音效 ====================
         // 挂一个 AudioSource，spatialBlend=1（3D）。
 
         [Header("音效（G9：3D 空间音效）")]
@@ -385,7 +385,7 @@ namespace Illagers
                 return;
             }
             int stateHash = Animator.StringToHash(stateName);
-            // 先查状态是否存在：Play 一个不存在的名字会静默无效（G3 第 5 条）。
+            // 先查状态是否存在：Play 一个不存在的名字会静默无效。
             if (!animator.HasState(0, stateHash))
             {
                 WarnOnce(ref warned, $"[EvokerVisuals] {label} Controller 里找不到状态 \"{stateName}\"，脚本与 Controller 的状态名对不上（G3 第 5 条）。");
@@ -517,7 +517,7 @@ namespace Illagers
                 source.volume = AudioSource.volume;
                 source.pitch = AudioSource.pitch;
             }
-            source.spatialBlend = 1f;         // G9：3D 空间音效
+            source.spatialBlend = 1f;         // 3D 空间音效
             source.rolloffMode = AudioRolloffMode.Logarithmic;
             source.minDistance = AudioSource != null ? AudioSource.minDistance : 3f;
             source.maxDistance = AudioSource != null ? AudioSource.maxDistance : 15f;
