@@ -28,10 +28,10 @@ internal static class PillagerAim
         if (player == null || player.isDisabled || player.deadSet) return;
 
         var enemy = bomb.enemy;
-        var rigidbody = enemy != null && enemy.Rigidbody != null ? enemy.Rigidbody.transform : null;
-        if (rigidbody == null) return;
+        var body = enemy != null && enemy.Rigidbody != null ? enemy.Rigidbody.transform : null;
+        if (body == null) return;
 
-        var horizontal = player.transform.position - rigidbody.position;
+        var horizontal = player.transform.position - body.position;
         horizontal.y = 0f;
         // A squared length of 1e-4 means a horizontal gap under 1 cm. In that case the target
         // keeps its previous value.

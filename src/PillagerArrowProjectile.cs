@@ -14,7 +14,7 @@ namespace Illagers
     public sealed class PillagerArrowProjectile : MonoBehaviour
     {
         // ------------------------------------------------------------------
-        // 引用（G5 第 3 条）
+        // 引用
         // ------------------------------------------------------------------
 
         [Header("引用（G5 第 3 条）")]
@@ -22,7 +22,7 @@ namespace Illagers
         public GameObject VisualRoot;
 
         // ------------------------------------------------------------------
-        // 运行冻结的拖尾参数（§1）
+        // 运行冻结的拖尾参数
         // ------------------------------------------------------------------
 
         /// <summary>拖尾粒子生存时间（秒，== 映射 <c>ParticleSystem.MainModule.startLifetime</c>）。</summary>
@@ -141,7 +141,7 @@ namespace Illagers
         }
 
         /// <summary>
-        /// **拖尾代码化**（§1）：把 `MainModule` / `EmissionModule` / `ShapeModule` 按常量强制覆写一遍，
+        /// **拖尾代码化**：把 `MainModule` / `EmissionModule` / `ShapeModule` 按常量强制覆写一遍，
         /// 并关掉所有发射后改动粒子速度 / 寿命的模块，然后重新播放。
         /// </summary>
         private void ConfigureTrail()
@@ -234,7 +234,7 @@ namespace Illagers
         }
 
         // ------------------------------------------------------------------
-        // 逐帧自进位 + 位移段的命中检测（§8.1）
+        // 逐帧自进位 + 位移段的命中检测
         // ------------------------------------------------------------------
 
         /// <summary>
@@ -301,10 +301,10 @@ namespace Illagers
             // origin itself when the origin is inside those bounds. The same collider can also
             // come back from the sweep, so one collider may appear twice in the list. The balloon
             // and player sets stop that from applying an effect twice.
-            Collider[] shells = Physics.OverlapSphere(origin, 0.08f, checkMask, QueryTriggerInteraction.Collide);
-            for (int i = 0; i < shells.Length; i++)
+            Collider[] overlaps = Physics.OverlapSphere(origin, PillagerTuning.ArrowRadius, checkMask, QueryTriggerInteraction.Collide);
+            for (int i = 0; i < overlaps.Length; i++)
             {
-                var c = shells[i];
+                var c = overlaps[i];
                 if (c == null)
                 {
                     continue;
@@ -320,7 +320,7 @@ namespace Illagers
 
             RaycastHit[] sweep = Physics.SphereCastAll(
                 origin,
-                0.08f,
+                PillagerTuning.ArrowRadius,
                 _direction,
                 stepLen,
                 checkMask,
@@ -406,7 +406,7 @@ namespace Illagers
         }
 
         /// <summary>
-        /// 对一个命中者分类（§8.3）：
+        /// 对一个命中者分类：
         /// 气球 → 弹掉、不终止；玩家 → 权威箭扣血并终止（不可命中的玩家放行）；其余 Trigger → 放行；
         /// 贵重物 → 权威箭 `BreakHeavy` 并终止；门 / 推车等阻挡物 → 权威箭打门并终止；其他可抓物 → 放行；
         /// 怪物 → 权威箭扣血并终止；其余环境障碍 → 终止。
@@ -599,7 +599,7 @@ namespace Illagers
                 {
                     // Impulse mode applies a momentum change, so the door's speed change depends
                     // on the rigidbody's mass.
-                    body.AddForce(direction * 25f, ForceMode.Impulse);
+                    body.AddForce(direction * PillagerTuning.DoorKnockImpulse, ForceMode.Impulse);
                 }
             }
         }
@@ -654,10 +654,10 @@ namespace Illagers
 
         private static BirthdayBoyBalloon ResolveBalloon(Collider col)
         {
-            var full = col.GetComponentInParent<BirthdayBoyBalloon>();
-            if (full != null)
+            var balloon = col.GetComponentInParent<BirthdayBoyBalloon>();
+            if (balloon != null)
             {
-                return full;
+                return balloon;
             }
 
             if (!col.isTrigger)
@@ -738,13 +738,13 @@ namespace Illagers
                 false);
 
             // 受击推力：沿箭的飞行方向。
-            player.ForceImpulse(_direction * 8f);
+            player.ForceImpulse(_direction * PillagerTuning.ArrowKnockback);
 
             return true;
         }
 
         // ------------------------------------------------------------------
-        // 命中自身过滤（§8.1.1）
+        // 命中自身过滤
         // ------------------------------------------------------------------
 
         /// <summary>

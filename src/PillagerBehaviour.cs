@@ -24,7 +24,7 @@ namespace Illagers
         [Header("引用")]
         [Tooltip("同 Prefab 上的 PillagerVisuals。表现层唯一入口。")]
         public PillagerVisuals Visuals;
-        /// <summary>弩口。出射点沿它的 +Z（Scene 轴向核实，不凭模型命名猜，G3 第 5 条）。</summary>
+        /// <summary>弩口。出射点沿它的 +Z（Scene 轴向核实，不凭模型命名猜）。</summary>
         [Tooltip("弩口。出射点沿它的 +Z（Scene 轴向核实，不凭模型命名猜，G3 第 5 条）。")]
         public Transform Muzzle;
 
@@ -52,9 +52,9 @@ namespace Illagers
                     case PillagerWeaponPhase.Reloading:
                         // 1.5 s after _roundStartAt this gives 0.5. Ready uses the 1 s draw
                         // measured from _readyAt. Max(0.01f, …) keeps the divisor above zero.
-                        return Mathf.Clamp01((Time.time - _roundStartAt) / Mathf.Max(0.01f, 3f));
+                        return Mathf.Clamp01((Time.time - _roundStartAt) / Mathf.Max(0.01f, PillagerTuning.ReloadDuration));
                     case PillagerWeaponPhase.Ready:
-                        return Mathf.Clamp01((Time.time - _readyAt) / Mathf.Max(0.01f, 1f));
+                        return Mathf.Clamp01((Time.time - _readyAt) / Mathf.Max(0.01f, PillagerTuning.ReadyDelay));
                     default:
                         return 0f;
                 }
@@ -65,7 +65,7 @@ namespace Illagers
         private int _shotSequence = 0;
         public int ShotSequence => _shotSequence;
 
-        /// <summary>每次 OnEnable/重生递增，拒绝上一次生命周期的旧事件（设计 §网络事件）。</summary>
+        /// <summary>每次 OnEnable/重生递增，拒绝上一次生命周期的旧事件。</summary>
         private int _spawnGeneration = 0;
         internal int SpawnGeneration => _spawnGeneration;
 
@@ -95,7 +95,7 @@ namespace Illagers
         private float        _fireAt        = 0f;   // 击发（= _readyAt + 蓄弓时长）
         private PlayerAvatar _roundTarget   = null;
 
-        // ---- 弩机记忆：装好待击的一发。取消装填不再扔掉它（devlog C-4 的手感修正）----
+        // ---- 弩机记忆：装好待击的一发。取消装填不再扔掉它 ----
         // 触发器是"装填完成"，不是"成功出手"：出手前目标被掩、目标死亡/消失都会
         // 走取消分支，而已经装好的弩机不退弹。
         private bool   _boltLoaded = false;
@@ -205,7 +205,7 @@ namespace Illagers
             // 装填相位在权威端逐帧推给表现层（弯弓进度）；客户端看到 None、进度 0
             PushPhaseToVisuals();
 
-            // 相位变化才广播（设计 §网络事件心跳）
+            // 相位变化才广播
             SyncPhaseIfChanged();
         }
 
@@ -217,8 +217,7 @@ namespace Illagers
             // switch with a loaded bolt.
             if (_phase == _lastSyncedPhase) return;
             _lastSyncedPhase = _phase;
-            int ownerTag = OwnerTag();
-            PillagerNetwork.RaisePhase(ownerTag, _spawnGeneration, _phase, PhaseProgress01);
+            PillagerNetwork.RaisePhase(OwnerTag(), _spawnGeneration, _phase, PhaseProgress01);
         }
 
         // ------------------ 移动判定（防抖）------------------
@@ -259,7 +258,7 @@ namespace Illagers
             }
             _idleVoiceTimer -= dt;
             if (_idleVoiceTimer > 0f) return;
-            _idleVoiceTimer = UnityEngine.Random.Range(4f, 7f);
+            _idleVoiceTimer = UnityEngine.Random.Range(PillagerTuning.IdleVoiceIntervalMin, PillagerTuning.IdleVoiceIntervalMax);
             Visuals?.PlayVoice(PillagerVoice.Idle);
         }
 
@@ -283,7 +282,7 @@ namespace Illagers
             _lastSyncedPhase     = PillagerWeaponPhase.None;
 
             // Starts the idle timer at 4 to 7 s so no idle line plays right at spawn.
-            _idleVoiceTimer = UnityEngine.Random.Range(4f, 7f);
+            _idleVoiceTimer = UnityEngine.Random.Range(PillagerTuning.IdleVoiceIntervalMin, PillagerTuning.IdleVoiceIntervalMax);
 
             // 原版重生接力：头部状态归位（头部状态机回 Idle）。
             ResetLegacyHead();
@@ -548,7 +547,7 @@ namespace Illagers
                 if (!_isAuthority || _phase != PillagerWeaponPhase.Ready) return false;
                 // True during the last 0.5 s of Ready on the authority. With _fireAt at 14 it is
                 // locked from t=13.5.
-                return _fireAt - Time.time <= 0.5f;
+                return _fireAt - Time.time <= PillagerTuning.FireLockSeconds;
             }
         }
 
@@ -607,7 +606,7 @@ namespace Illagers
 
         // ----------------------------------- 视效：骨架显隐 -----------------------------------
 
-        /// <summary>记录原版视觉物件。MeshRenderer 是唯一压制对象，绝不碰 SkinnedMeshRenderer（devlog C-1.2）。</summary>
+        /// <summary>记录原版视觉物件。MeshRenderer 是唯一压制对象，绝不碰 SkinnedMeshRenderer。</summary>
         private void CollectLegacyVisuals()
         {
             // Collected once only, since repeated calls would add duplicates to the lists.
@@ -627,7 +626,7 @@ namespace Illagers
                 // Everything at or under this mod's own animator root is left alone.
                 if (legacyBoneRoot != null &&
                     (mr.transform == legacyBoneRoot || mr.transform.IsChildOf(legacyBoneRoot)))
-                    continue;      // 自己生成的整只弓手模型（devlog C-5.1）
+                    continue;      // 自己生成的整只弓手模型
                 _legacyRenderers.Add(mr);
                 // Already-inactive parts are recorded so they stay inactive. Active ones only have
                 // their renderer disabled, and their GameObject stays live.
@@ -734,8 +733,8 @@ namespace Illagers
             float now = Time.time;
             // The distance band is checked only while no round is running. Once Reloading or
             // Ready, leaving the band does not cancel.
-            bool fireLocked = (_phase == PillagerWeaponPhase.None);
-            if (!CanEngage(out string reason, out var target, fireLocked))
+            bool requireArrival = (_phase == PillagerWeaponPhase.None);
+            if (!CanEngage(out string reason, out var target, requireArrival))
             {
                 if (_phase != PillagerWeaponPhase.None)
                     CancelRound(reason);
@@ -758,7 +757,7 @@ namespace Illagers
                 _phase = PillagerWeaponPhase.Ready;
                 _boltLoaded = true;
                 Plugin.Debug($"[Pillager] 装填完成 t={now:F2}（t0={_roundStartAt:F2}，" +
-                             $"+{3f:F1}s），待发至 {_fireAt:F2}");
+                             $"+{PillagerTuning.ReloadDuration:F1}s），待发至 {_fireAt:F2}");
             }
 
             if (_phase == PillagerWeaponPhase.Ready && now >= _fireAt)
@@ -788,7 +787,7 @@ namespace Illagers
             if (_boltLoaded)
             {
                 _readyAt = now;                                        // 记忆生效：装好时刻=蓄弓开始时刻
-                _fireAt  = now + 1f;
+                _fireAt  = now + PillagerTuning.ReadyDelay;
                 _phase   = PillagerWeaponPhase.Ready;
                 Plugin.Debug($"[Pillager] 复用已上膛的箭 t={now:F2}，跳过装填，发射 {_fireAt:F2}，" +
                              $"目标={NameOf(target)}，距离={_lastTargetDistance:F2}m");
@@ -797,8 +796,8 @@ namespace Illagers
             {
                 // Timeline of a fresh round: start at t=10, Ready at t=13, fire at t=14.
                 // PhaseProgress01 reads these same 3 s and 1 s spans.
-                _readyAt = now + 3f;
-                _fireAt  = _readyAt + 1f;
+                _readyAt = now + PillagerTuning.ReloadDuration;
+                _fireAt  = _readyAt + PillagerTuning.ReadyDelay;
                 _phase   = PillagerWeaponPhase.Reloading;
                 Plugin.Debug($"[Pillager] 装填开始 t={now:F2}，装好 {_readyAt:F2}，发射 {_fireAt:F2}，" +
                              $"目标={NameOf(target)}，距离={_lastTargetDistance:F2}m");
@@ -899,7 +898,7 @@ namespace Illagers
             _lastTargetDistance = Vector3.Distance(target.transform.position, transform.position);
             // The band reaches 0.5 m past PreferredDistance. With 8 m preferred, rounds start only
             // within 8.5 m.
-            if (requireArrival && _lastTargetDistance > PreferredDistance + 0.5f)
+            if (requireArrival && _lastTargetDistance > PreferredDistance + PillagerTuning.ArrivalTolerance)
             {
                 reason = "未抵达射击带";
                 return false;
@@ -961,8 +960,8 @@ namespace Illagers
             }
 
             Vector3 raw = toTarget / dist;
-            // 无水平分量时方向任意（G5 第 3 条反模式）：取躯干朝向的水平投影补位。
-            Vector3 direction = ClampElevation(raw, 30f, transform.forward);
+            // 无水平分量时方向任意：取躯干朝向的水平投影补位。
+            Vector3 direction = ClampElevation(raw, PillagerTuning.MaxFireElevationDegrees, transform.forward);
             // The arrow spawns 0.5 m along the clamped direction, not the raw one.
             Vector3 origin = SpawnOrigin(muzzle, direction);
 
@@ -974,7 +973,7 @@ namespace Illagers
 
             if (!PillagerNetwork.RaiseShot(ownerTag, _spawnGeneration, seq,
                                            origin, direction,
-                                           20f, 3f,
+                                           PillagerTuning.ArrowSpeed, PillagerTuning.ArrowLifeSeconds,
                                            enemyIndex))
             {
                 // The round is cancelled but _boltLoaded stays set, so the next round starts in
@@ -1006,9 +1005,9 @@ namespace Illagers
 
         /// <summary>箭出生点 = 弩口沿发射方向前移 0.5m。</summary>
         private static Vector3 SpawnOrigin(Vector3 muzzle, Vector3 direction) =>
-            muzzle + direction * 0.5f;
+            muzzle + direction * PillagerTuning.ArrowSpawnForwardOffset;
 
-        /// <summary>竖直角上限（设计 §数学模型）。</summary>
+        /// <summary>竖直角上限。</summary>
         private static Vector3 ClampElevation(Vector3 dir, float maxDeg, Vector3 fallbackForward)
         {
             // Worked example at 30 degrees: dir (0.8, 0.6, 0) has horizontal length 0.8, so maxY =
@@ -1020,7 +1019,7 @@ namespace Illagers
 
             if (horiz < 1e-4f)
             {
-                // 近乎竖直：水平分量方向任意（G5 第 3 条反模式）。
+                // 近乎竖直：水平分量方向任意。
                 // 取躯干朝向投影到水平面补位，单位化后按仰角上限合成。
                 Vector3 fallback = new Vector3(fallbackForward.x, 0f, fallbackForward.z);
                 if (fallback.sqrMagnitude < 1e-6f) fallback = Vector3.forward;
@@ -1158,7 +1157,7 @@ namespace Illagers
         private int _lastHealthMax     = -1;
         private int _lastHealthCurrent = -1;
 
-        /// <summary>本组件压制的原版视觉物件（devlog C-5）。</summary>
+        /// <summary>本组件压制的原版视觉物件。</summary>
         private readonly List<MeshRenderer> _legacyRenderers = new List<MeshRenderer>();
         private readonly List<GameObject>   _legacyHiddenObjects = new List<GameObject>();
 

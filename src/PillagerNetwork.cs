@@ -68,8 +68,8 @@ namespace Illagers
             new Dictionary<string, PillagerArrowProjectile>();
 
         // ---------- 主机发射登记：撞击包回程 ----------
-        private static readonly Dictionary<int, PillagerNetwork.ShotMeta> _hostShots =
-            new Dictionary<int, PillagerNetwork.ShotMeta>();
+        private static readonly Dictionary<int, ShotMeta> _hostShots =
+            new Dictionary<int, ShotMeta>();
 
         // ---------- 已结束射击记忆：撞击包先到、发射包后到的兜底 ----------
         private static readonly Dictionary<string, float> _finished =
@@ -84,8 +84,8 @@ namespace Illagers
 
         // ---------- 复用缓冲，热路径不分配 ----------
         private static readonly List<string> _scratchKeys = new List<string>();
-        private static readonly List<KeyValuePair<int, PillagerNetwork.ShotMeta>> _scratchShots =
-            new List<KeyValuePair<int, PillagerNetwork.ShotMeta>>();
+        private static readonly List<KeyValuePair<int, ShotMeta>> _scratchShots =
+            new List<KeyValuePair<int, ShotMeta>>();
 
         private struct PendingShot
         {
@@ -176,7 +176,7 @@ namespace Illagers
             // This does not check for host. It still sends nothing on a client, because _hostShots
             // is filled only when this machine spawned the arrow as host.
             if (_hitEvent == null || _hitEvent.EventCode == 0) return;
-            PillagerNetwork.ShotMeta meta;
+            ShotMeta meta;
             if (!_hostShots.TryGetValue(shotId, out meta))
             {
                 WarnOnce(ref _warnedNoMeta, "[Pillager] 撞击包缺少发射登记，客户端展示箭将等到寿命结束才消失。");
@@ -357,7 +357,7 @@ namespace Illagers
             // finds nothing there.
             if (isHost)
             {
-                _hostShots[shotId] = new PillagerNetwork.ShotMeta
+                _hostShots[shotId] = new ShotMeta
                 {
                     OwnerViewId = ownerViewId,
                     SpawnGeneration = spawnGeneration,
@@ -490,7 +490,7 @@ namespace Illagers
             if (_hostShots.Count <= ShotMetaCap) return;
             float stale = Time.time - ShotMetaMemory;
             _scratchShots.Clear();
-            foreach (KeyValuePair<int, PillagerNetwork.ShotMeta> kv in _hostShots)
+            foreach (KeyValuePair<int, ShotMeta> kv in _hostShots)
                 if (kv.Value.At < stale) _scratchShots.Add(kv);
             for (int i = 0; i < _scratchShots.Count; i++) _hostShots.Remove(_scratchShots[i].Key);
             if (_hostShots.Count <= ShotMetaCap) return;

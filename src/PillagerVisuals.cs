@@ -5,10 +5,10 @@ using UnityEngine;
 namespace Illagers;
 
 /// <summary>弩兵在地上的视觉与音效。
-/// 由 <see cref="PillagerWeaponBrain"/> 每帧推送 <see cref="SetPhase"/>（单向推送，不拉取），
+/// 由 <see cref="PillagerBehaviour"/> 每帧推送 <see cref="SetPhase"/>（单向推送，不拉取），
 /// 这里把相位翻译成动画 + 弩上展示箭的显隐 + 音效。
 ///
-/// G5 第 8 条：动画日后替换。每个动作都是一个 **命名状态**，
+/// 动画日后替换。每个动作都是一个 **命名状态**，
 /// 其余代码只认状态名，从不提帧号—— 换模型/换动画只换 controller，本类不动。</summary>
 public sealed class PillagerVisuals : MonoBehaviour
 {
@@ -19,7 +19,7 @@ public sealed class PillagerVisuals : MonoBehaviour
     /// <summary>已落到控制器上的相位，用 int 而非枚举，好显式表达「还没应用过」这个哨兵。</summary>
     private int _appliedPhase = AppliedPhaseNone;
 
-    /// <summary>模型自己的 <see cref="Animator"/>（挂在 Visuals/Model 上，G5 第 8 条）。
+    /// <summary>模型自己的 <see cref="Animator"/>（挂在 Visuals/Model 上）。
     /// Inspector 里 **必须** 拖引用。
     /// 控制器 = Pillager.controller。
     /// 必须关掉 <see cref="Animator.applyRootMotion"/>，移动交给原版移动逻辑。</summary>
@@ -157,11 +157,11 @@ public sealed class PillagerVisuals : MonoBehaviour
         _fireLocked = true;
         _fireImpactDone = false;
 
-        PlayState("Fire", speed: 1f, normalizedTime: 0f);
+        PlayState(PillagerTuning.AnimStateFire, speed: 1f, normalizedTime: 0f);
         PlayVoice(PillagerVoice.Shoot);
 
         var fireLength = FallbackFireLength;
-        if (TryGetClipLength("Fire", out var length) && length > 0f)
+        if (TryGetClipLength(PillagerTuning.AnimStateFire, out var length) && length > 0f)
             fireLength = length;
 
         // The impact is capped at the clip length, so the arrow always hides before the lock ends.
@@ -263,9 +263,9 @@ public sealed class PillagerVisuals : MonoBehaviour
         _appliedMoving = _moving;
     }
 
-    // ---------------------------------------------------------------- G5 第 7 条：弩上展示箭
+    // ---------------------------------------------------------------- 弩上展示箭
 
-    /// <summary>弩上展示箭的可见性。<b>纯代码 Hide/Show，不靠动画 SetActive 曲线</b>（§T9）。</summary>
+    /// <summary>弩上展示箭的可见性。<b>纯代码 Hide/Show，不靠动画 SetActive 曲线</b>。</summary>
     public void SetLoadedArrowVisible(bool visible)
     {
         if (LoadedArrow == null) return;
@@ -368,8 +368,8 @@ public sealed class PillagerVisuals : MonoBehaviour
         // Standing always uses Stand, loaded or not; WalkLoaded appears only while moving with an
         // arrow.
         var state = !_moving
-            ? "Stand"
-            : (_loaded ? "WalkLoaded" : "Walk");
+            ? PillagerTuning.AnimStateStand
+            : (_loaded ? PillagerTuning.AnimStateWalkLoaded : PillagerTuning.AnimStateWalk);
         PlayState(state, speed: 1f, normalizedTime: 0f);
     }
 
@@ -377,21 +377,21 @@ public sealed class PillagerVisuals : MonoBehaviour
     {
         var speed = 1f;
         // Stretches Draw to last 3 seconds. A 1.5 s clip gets speed 0.5.
-        if (TryGetClipLength("Draw", out var length) && length > 0f)
-            speed = length / 3f;
+        if (TryGetClipLength(PillagerTuning.AnimStateDraw, out var length) && length > 0f)
+            speed = length / PillagerTuning.ReloadDuration;
         // Starting at the current progress lets a reload joined midway show the matching frame.
-        PlayState("Draw", speed, Mathf.Clamp01(progress01));
+        PlayState(PillagerTuning.AnimStateDraw, speed, Mathf.Clamp01(progress01));
     }
 
     private void PlayReady()
     {
-        if (HasState("Ready"))
+        if (HasState(PillagerTuning.AnimStateReady))
         {
-            PlayState("Ready", speed: 1f, normalizedTime: 0f);
+            PlayState(PillagerTuning.AnimStateReady, speed: 1f, normalizedTime: 0f);
             return;
         }
         // 没有 Ready 片断就回退到 Draw 片断的最后一帧停住。
-        PlayState("Draw", speed: 1f, normalizedTime: 0.999f);
+        PlayState(PillagerTuning.AnimStateDraw, speed: 1f, normalizedTime: 0.999f);
     }
 
     private void ScheduleArrowReveal(float progress01)
@@ -407,7 +407,7 @@ public sealed class PillagerVisuals : MonoBehaviour
             return;
         }
 
-        _revealAt = Time.time + remaining * 3f;
+        _revealAt = Time.time + remaining * PillagerTuning.ReloadDuration;
         _revealPending = true;
     }
 
@@ -464,17 +464,17 @@ public sealed class PillagerVisuals : MonoBehaviour
 
         _validated = true;
 
-        // G5 第 8 条硬要求：关闭根运动，移动交给原版逻辑。
+        // 硬要求：关闭根运动，移动交给原版逻辑。
         ModelAnimator.applyRootMotion = false;
 
         string[] expected =
         {
-            "Stand",
-            "Walk",
-            "WalkLoaded",
-            "Draw",
-            "Ready",
-            "Fire",
+            PillagerTuning.AnimStateStand,
+            PillagerTuning.AnimStateWalk,
+            PillagerTuning.AnimStateWalkLoaded,
+            PillagerTuning.AnimStateDraw,
+            PillagerTuning.AnimStateReady,
+            PillagerTuning.AnimStateFire,
         };
         string? missing = null;
         for (var i = 0; i < expected.Length; i++)
@@ -503,7 +503,7 @@ public sealed class PillagerVisuals : MonoBehaviour
             && ModelAnimator.HasState(0, Animator.StringToHash(stateName));
     }
 
-    /// <summary>ANIM-SPEED：按名查片段原始时长（秒），用于把 Draw 按装填时长反算 speed。
+    /// <summary>按名查片段原始时长（秒），用于把 Draw 按装填时长反算 speed。
     /// Unity <see cref="Animator.HasState"/> 只回答「有没有该状态」，不给时长；
     /// 时长要走控制器实际使用的 <see cref="RuntimeAnimatorController.animationClips"/>。
     /// 片段名可能带模型前缀（例如 <c>Spawn_Pillager_Draw</c>），故按状态名做后缀识别。</summary>
