@@ -7,29 +7,27 @@ using UnityEngine;
 namespace Illagers
 {
     /// <summary>
-    /// 恼鬼 Vex 的意识 / 表现层（设计书 §6.3）。挂在与 EnemySlowMouth 同对象的
+    /// 恼鬼 Vex 的意识 / 表现层。挂在与 EnemySlowMouth 同对象的
     /// `Enable/Controller` 上，只管「那只鬼那一刻该干什么」，不碰移动。
     ///
-    /// --- 设计书 §6.3 欧几里得编号 ---
-    ///
-    ///   E1  远征追逐 = 原版移动：EnemySlowMouth 的悬浮 + NavMeshAgent 寻路 + 索敌 + 卡顿换路。
+    ///   远征追逐 = 原版移动：EnemySlowMouth 的悬浮 + NavMeshAgent 寻路 + 索敌 + 卡顿换路。
     ///       一行都不重写（爬楼梯 / NavMesh / OffMeshLink 本该全部交给原版）。
-    ///   E2  近身了 = 贴着玩家横移（ApplyHoverNudge：原版悬浮就地左右晃的一半出力）
+    ///   近身了 = 贴着玩家横移（ApplyHoverNudge：原版悬浮就地左右晃的一半出力）
     ///       + 面朝玩家 + 挥击冷却回来就转进 Attack。
-    ///   E3  这一下 = Attack：Model_Attack 两段扫刀 + 节拍对齐扫掠结算 + 出剑咬手 +
+    ///   这一下 = Attack：Model_Attack 两段扫刀 + 节拍对齐扫掠结算 + 出剑咬手 +
     ///       搅剑音 + 剑花；动画与挥击节拍是同一组秒数，不存在「动画完了伤害还没落地」。
-    ///   E4  自损：出生起算，满 20s 后每 1s 一跳，最多 5 跳，
+    ///   自损：出生起算，满 20s 后每 1s 一跳，最多 5 跳，
     ///       每跳扣 SelfDamagePerSecond × SelfDamageInterval = 3，本体绕过抗性；扣到 0 或第 25s 硬上限 → 死亡。
     ///
     /// --- 曾经错误的版本（满血溢出）---
     ///
     /// 旧版本用 EnemyParent.spawnTimer 在每一跳直接写 healthCurrent = target。
-    /// 既然「玩家伤害不能把血扣到血量上限以下」已是硬规则（设计书 §1.1，默认 TakeDamage=5），
+    /// 既然「玩家伤害不能把血扣到血量上限以下」已是硬规则（默认 TakeDamage=5），
     /// 那么满血 15 在第 20s 时被重写成 13 = Vex 永不死亡。
     ///
     /// 现在的实现完全不碰 spawnTimer、不依赖 EnemyHealth 子类。
     /// 默认寿命 <= 25s < spawnTimer 阈值 30s，直接读写 spawnTimer 只会留下
-    /// 一次性、无法取消的 UpdateTimerRPC（设计书 §6.2 第 3 条）；而且那条原版通路
+    /// 一次性、无法取消的 UpdateTimerRPC；而且那条原版通路
     /// 一样会按血量比例同步 visualScale，没有自损跳那么细的表现节奏。
     /// </summary>
     public sealed class VexBehaviour : MonoBehaviour
@@ -75,7 +73,7 @@ namespace Illagers
         private Vector3 _swingPrevOrigin;
         private bool _swingHitSoundPlayed;
 
-        // ------------------------------------------------------------ 悬浮横移（G5：原版的一半出力）
+        // ------------------------------------------------------------ 悬浮横移（原版的一半出力）
         private bool _hoverMovingLeft = true;
         private bool _hoverMovingRight;
         private float _hoverDirectionTimer;
@@ -97,7 +95,7 @@ namespace Illagers
 
         private int _facingTier = -1;              // 仅用于朝向日志去重
 
-        // ------------------------------------------------------------ 血量/表现层联机（P0-2）
+        // ------------------------------------------------------------ 血量/表现层联机
         private bool _healthEventsBound;
         /// <summary>
         /// Starting at -20 means the first warning is never throttled, because Time.time - (-20) is
@@ -108,7 +106,7 @@ namespace Illagers
         private int _lastHealthMax = -1;
         private int _lastHealthCurrent = -1;
 
-        // ------------------------------------------------------------ 治本：私有粒子兜底
+        // ------------------------------------------------------------ 私有粒子兜底
         private bool _warnedNoParticleList;
 
         // ---------------------------------------------------------------- 查找 / 状态
@@ -131,7 +129,7 @@ namespace Illagers
 
         // ---------------------------------------------------------------- 总控入口
 
-        /// <summary>Attack 状态每帧由 State_Attack.Update 调用（经 VexStatePatch）。</summary>
+        /// <summary>Attack 状态每帧由 EnemySlowMouth.StateAttack 调用（经 PatchVexAttackState）。</summary>
         internal void RunAttackState()
         {
             try
@@ -184,8 +182,8 @@ namespace Illagers
                 EnemyRigidbody enemyRb = _mouth.enemyRigidbody;
                 if (target == null || followTarget == null || center == null || enemyRb == null || enemyRb.rb == null) return;
 
-                // G5：只动 XZ。进入挥击范围（原版 1m）才横向发力，其余一切都是原版悬浮。
-                if (HorizontalDistance(center.position, followTarget.position) >= 1f) return;
+                // 只动 XZ。进入挥击范围（原版 1m）才横向发力，其余一切都是原版悬浮。
+                if (HorizontalDistance(center.position, followTarget.position) >= VexTuning.MeleeReachMeters) return;
 
                 ApplyHoverNudge(enemyRb.rb, center);
 
@@ -199,7 +197,7 @@ namespace Illagers
             }
         }
 
-        /// <summary>死亡状态的每帧收尾（G4：死亡 → EnemyParent.Despawn）。</summary>
+        /// <summary>死亡状态的每帧收尾（死亡 → EnemyParent.Despawn）。</summary>
         internal void RunDeathLifecycle()
         {
             try
@@ -246,7 +244,7 @@ namespace Illagers
 
         private void OnDestroy()
         {
-            // 治本：解绑原版 UnityEvent，避免场景切换后悬空委托累积。
+            // 解绑原版 UnityEvent，避免场景切换后悬空委托累积。
             if (_health != null && _healthEventsBound)
             {
                 // Remove the listeners added by BindHealthEvents, but only if this instance added
@@ -267,7 +265,7 @@ namespace Illagers
                 // without re-enabling.
                 _isAuthority = SemiFunc.IsMasterClientOrSingleplayer();
 
-                // —— 所有客户端都做（P0-2）：状态 → 动画/特效订阅
+                // —— 所有客户端都做：状态 → 动画/特效订阅
                 if (_isAuthority) TickLifetime(now);   // 寿命/自损只有房主做
                 TickSwingInterrupt();              // 攻击态被打断即作废本次动作
                 UpdateVisualState();               // 房主算表现状态
@@ -291,7 +289,7 @@ namespace Illagers
         }
 
         /// <summary>
-        /// 取得所有组件引用。缺同对象组件就停用（设计书 G6 第 4 条第 1 项），
+        /// 取得所有组件引用。缺同对象组件就停用，
         /// 并且只记一次，绝不逐帧刷日志。
         /// </summary>
         private bool EnsureInit()
@@ -413,7 +411,7 @@ namespace Illagers
             }
             else if (SemiFunc.IsMultiplayer() && _photonView != null && _parent != null && _parent.Spawned)
             {
-                // 客户机路径（P0-2）：出生后向房主请求一次快照，否则到下一次
+                // 客户机路径：出生后向房主请求一次快照，否则到下一次
                 // healthCurrent 变化前本地条会一直停在上一场的残留值。
                 _photonView.RPC(nameof(RequestSyncRPC), RpcTarget.MasterClient);
             }
@@ -489,7 +487,7 @@ namespace Illagers
 
             float age = Mathf.Max(0f, now - _bornAt);
 
-            // 基于寿命重算「已到期跳数」并补刷 —— 状态机被中断也不会丢跳（治理第 7 条）。
+            // 基于寿命重算「已到期跳数」并补刷 —— 状态机被中断也不会丢跳。
             int due = Mathf.FloorToInt((age - VexTuning.SelfDamageGraceSeconds) / VexTuning.SelfDamageInterval);
             if (due < 0) due = 0;
             int max = MaxSelfDamageTicks;
@@ -563,7 +561,7 @@ namespace Illagers
                          $"代次 {_spawnGeneration}");
         }
         /// <summary>
-        /// 出生时点确认（设计书 §6.2 第 6 条）。出生会顺序执行 Init → SetInTruckRPC
+        /// 出生时点确认。出生会顺序执行 Init → SetInTruckRPC
         /// → Spawn；OnEnable 早于 SetInTruckRPC。
         /// 所以 OnEnable 时若还没生成，等 EnemyParent.Spawned 变 true 才把出生时刻
         /// 确认为「现在」。EnemyParent 为 null 时直接确认。
@@ -578,7 +576,7 @@ namespace Illagers
             Plugin.Debug($"[Vex] 出生确认：寿命 {VexTuning.LifetimeSeconds:F0}s 从 {_bornAt:F2} 起算（代次 {_spawnGeneration}）");
         }
         /// <summary>
-        /// E2_HoverNudge：原版 XZ 左右晃的一半出力。
+        /// 原版 XZ 左右晃的一半出力。
         /// </summary>
         private void ApplyHoverNudge(Rigidbody rb, Transform center)
         {
@@ -623,7 +621,7 @@ namespace Illagers
             Plugin.Debug("[Vex] 挥击被打断（已离开 State.Attack），作废本次动作。");
         }
         /// <summary>
-        /// E3_Attack 起手：节拍锚在动画上，扫掠锚在剑尖上（设计书 §6.3 E3）。
+        /// 攻击起手：节拍锚在动画上，扫掠锚在剑尖上。
         /// 本次结算窗口 = _attackEndsAt − now = 动画实际长度，两者同一组秒数。
         /// </summary>
         private void BeginSwing(float now)
@@ -650,7 +648,6 @@ namespace Illagers
             // blade cannot skip over a player between two frames.
             Vector3 end = SwingOrigin();
             Vector3 start = _swingPrevOrigin;
-            Vector3 segEnd = end;
             _swingPrevOrigin = end;
 
             List<PlayerAvatar> players = SemiFunc.PlayerGetList();
@@ -671,7 +668,7 @@ namespace Illagers
                 Vector3 playerPos = player.transform.position;
                 // The hit radius is 1m horizontally, and the player's height is ignored by
                 // DistancePointToSegment.
-                if (DistancePointToSegment(playerPos, start, segEnd) > 1f) continue;
+                if (DistancePointToSegment(playerPos, start, end) > VexTuning.MeleeReachMeters) continue;
 
                 // The player is recorded before the hurt call, so a throwing hurt is not retried
                 // on every later frame of the same swing.
@@ -681,11 +678,11 @@ namespace Illagers
                     int damage = IllagerConfig.VexDamage.Value;
                     player.playerHealth.HurtOther(damage, playerPos, true, sourceIndex, false);
                     PlayAttackHitSound();
-                    Plugin.Debug($"[Vex] 挥击命中 {player.playerName}-{key}：{damage} 点（扫掠 {start:F2}→{segEnd:F2}）");
+                    Plugin.Debug($"[Vex] 挥击命中 {player.playerName}-{key}：{damage} 点（扫掠 {start:F2}→{end:F2}）");
                 }
                 catch (System.Exception ex)
                 {
-                    // 治理第 5 条：吞异常 ≠ 忽略，记一次（限流）再继续
+                    // 吞异常 ≠ 忽略，记一次（限流）再继续
                     WarnThrottled(ref _lastHitWarnAt, $"[Vex] 挥击结算异常（该玩家本次不扣血）：{ex.Message}");
                 }
             }
@@ -724,12 +721,12 @@ namespace Illagers
         /// <summary>
         /// A 2s fallback is used when no Attack clip can be read.
         /// </summary>
-        private float _swingSeconds = 2f;
+        private float _swingSeconds = VexTuning.MeleeSwingFallbackSeconds;
         private string _swingSecondsSource = "常量兜底";
 
         private void ResolveSwingSeconds()
         {
-            _swingSeconds = 2f;
+            _swingSeconds = VexTuning.MeleeSwingFallbackSeconds;
             _swingSecondsSource = "常量兜底（未能从 Animator 读到 Attack clip）";
 
             try
@@ -758,7 +755,7 @@ namespace Illagers
                 Plugin.Log?.LogWarning($"[Vex] 读取 Attack clip 长度失败，挥击节拍用兜底值：{ex.Message}");
             }
         }
-        /// <summary>房主算状态；表现层由 VexVisuals 消费（计划 §6.2）。</summary>
+        /// <summary>房主算状态；表现层由 VexVisuals 消费。</summary>
         private void UpdateVisualState()
         {
             if (!_isAuthority) return;
@@ -781,13 +778,13 @@ namespace Illagers
             _lastSyncedVisual = packed;
             _photonView.RPC(nameof(VisualStateRPC), RpcTarget.Others, packed);
         }
-        // ---------------------------------------------------------------- E8 表现层联机（P0-2）
+        // ---------------------------------------------------------------- 表现层联机
 
         [PunRPC]
         private void VisualStateRPC(int state, PhotonMessageInfo info = default)
         {
             // Only the master's message is applied. Others are dropped without changing state.
-            if (!SemiFunc.MasterOnlyRPC(info)) return;   // G3 第 4 条：房主才算攻击窗口
+            if (!SemiFunc.MasterOnlyRPC(info)) return;   // 房主才算攻击窗口
             _appliedVisual = (VexVisualState)state;
             Visuals?.ApplyState(_appliedVisual);
         }
@@ -1123,7 +1120,7 @@ namespace Illagers
             _healthEventsBound = true;
 
             // 只绑 Vex：绑在实例本体上，跟着根物体一起销毁，
-            // 不是静态表、不会跨场次累积；OnDestroy 里仍会显式解绑（治理第 1 条）。
+            // 不是静态表、不会跨场次累积；OnDestroy 里仍会显式解绑。
             if (_health.onHurt == null) _health.onHurt = new UnityEngine.Events.UnityEvent();
             _health.onHurt.AddListener(OnHurtCallback);
             if (_health.onDeath == null) _health.onDeath = new UnityEngine.Events.UnityEvent();
@@ -1162,8 +1159,8 @@ namespace Illagers
             Transform keep = Visuals != null && Visuals.DeathBurst != null ? Visuals.DeathBurst.transform : null;
 
             // ① 出厂默认带的 Puke/Bubbles/Smoke（整棵层次清扫）
-            Transform modelRoot = _parent != null ? _parent.transform : transform;
-            ParticleSystem[] all = modelRoot.GetComponentsInChildren<ParticleSystem>(true);
+            Transform hierarchyRoot = _parent != null ? _parent.transform : transform;
+            ParticleSystem[] all = hierarchyRoot.GetComponentsInChildren<ParticleSystem>(true);
             for (int i = 0; i < all.Length; i++)
             {
                 if (all[i] == null) continue;

@@ -39,7 +39,7 @@ namespace Illagers
         /// <summary>Player radius used by the melee check, in metres.</summary>
         public const float MeleePlayerRadius = 0.4f;
 
-        // ---- Animation state names (must match the AnimatorController byte-for-byte, G6 §8) ----
+        // ---- Animation state names (must match the AnimatorController byte-for-byte) ----
         // The controller (`Vex.controller`) has two states: `Fly` and `Attack`.
 
         /// <summary>The default state: flying.</summary>
