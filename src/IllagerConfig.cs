@@ -58,36 +58,36 @@ namespace Illagers
             // The section and key strings identify each entry in the config file. Renaming one
             // makes BepInEx create a fresh entry with the default, and the user's old value is
             // left unused.
-            SpawnVindicator = config.Bind("Illagers", "SpawnVindicator", true,
+            SpawnVindicator = config.Bind(Section, "SpawnVindicator", true,
                 "Whether levels naturally spawn the Vindicator. false = it is removed from " +
                 "the level's enemy pool, so it never spawns, never takes up a spawn point, and " +
                 "never drops orbs. Spawn commands (debug console / mod menu) still work.");
-            SpawnPillager = config.Bind("Illagers", "SpawnPillager", true,
+            SpawnPillager = config.Bind(Section, "SpawnPillager", true,
                 "Whether levels naturally spawn the Pillager. false = same as SpawnVindicator " +
                 "(no natural spawns; spawn commands still work).");
-            SpawnEvoker = config.Bind("Illagers", "SpawnEvoker", true,
+            SpawnEvoker = config.Bind(Section, "SpawnEvoker", true,
                 "Whether levels naturally spawn the Evoker. false = same as SpawnVindicator. " +
                 "Note: turning this off also removes its Vexes and the Totem of Undying, since " +
                 "the Evoker is the only source of both.");
 
             // The default is an int, so the bound entry is ConfigEntry<int>. Changing the
             // literal's type changes the entry's type.
-            VindicatorHealth = config.Bind("Vindicator", "VindicatorHealth", 350,
+            VindicatorHealth = config.Bind(SectionVindicator, "VindicatorHealth", 350,
                 "— Vindicator settings —" +
                 " Max HP for the Vindicator. Default 350" +
                 " matches the mod's tuning constant. Not clamped: 1 = it dies to a single hit," +
                 " 100000 = unkillable. Multiplayer: host and clients must use the same value.");
-            VindicatorHit1Damage = config.Bind("Vindicator", "VindicatorHit1Damage",
+            VindicatorHit1Damage = config.Bind(SectionVindicator, "VindicatorHit1Damage",
                 30,
                 "Damage of the 1st hit of the Vindicator's 3-hit combo (30" +
                 " by default). The combo escalates 1st -> 2nd -> 3rd and then restarts at the 1st. This value" +
                 " IS the tier: the hit count decides which sound plays and which hit knocks you down, so" +
                 " lowering a tier never removes those effects - it only changes the numbers.");
-            VindicatorHit2Damage = config.Bind("Vindicator", "VindicatorHit2Damage",
+            VindicatorHit2Damage = config.Bind(SectionVindicator, "VindicatorHit2Damage",
                 60,
                 "Damage of the 2nd hit of the Vindicator's combo (60" +
                 " by default), plus a small shove. See VindicatorHit1Damage for how the combo works.");
-            VindicatorHit3Damage = config.Bind("Vindicator", "VindicatorHit3Damage",
+            VindicatorHit3Damage = config.Bind(SectionVindicator, "VindicatorHit3Damage",
                 120,
                 "Damage of the 3rd (final) hit of the Vindicator's combo (120" +
                 " by default). Arming this at 100+ is the point of the whole design: the escalating 30/60" +
@@ -95,58 +95,58 @@ namespace Illagers
                 " anything. The knockdown is decided by WHICH hit this is, not by this number, so you cannot" +
                 " turn the knockdown off from here. A whiffed final hit still resets the counter to the 1st hit.");
 
-            PillagerHealth = config.Bind("Pillager", "PillagerHealth", 150,
+            PillagerHealth = config.Bind(SectionPillager, "PillagerHealth", 150,
                 "— Pillager settings —" +
                 " Max HP for the Pillager. Default 150." +
                 " Same notes as VindicatorHealth: not clamped, and host/clients must agree.");
-            PillagerDamage = config.Bind("Pillager", "PillagerDamage", 40,
+            PillagerDamage = config.Bind(SectionPillager, "PillagerDamage", 40,
                 "Damage of one Pillager crossbow bolt (40 by default)," +
                 " to players and to other enemies alike. (The mod used to keep separate player/enemy bolt damage" +
                 " - one value now covers both.)");
             // Bound as float, so the literal needs the f suffix to match the ConfigEntry<float>
             // field.
-            PillagerPreferredDistance = config.Bind("Pillager", "PillagerPreferredDistance",
+            PillagerPreferredDistance = config.Bind(SectionPillager, "PillagerPreferredDistance",
                 6f,
                 "Distance in metres the Pillager tries to keep from its target" +
                 " (6 by default). Its approach and retreat" +
                 " thresholds are derived from this value automatically, so there is nothing else to keep in" +
                 " sync here.");
 
-            EvokerHealth = config.Bind("Evoker", "EvokerHealth", 250,
+            EvokerHealth = config.Bind(SectionEvoker, "EvokerHealth", 250,
                 "— Evoker settings —" +
                 " Max HP for the Evoker. Default 250. Does not" +
                 " affect its Vexes - Vex HP is fixed on purpose (their 15 HP is tied to their own self-decay," +
                 " which is what makes them expire on schedule). Not clamped; host/clients must agree.");
-            EvokerFangDamage = config.Bind("Evoker", "EvokerFangDamage",
+            EvokerFangDamage = config.Bind(SectionEvoker, "EvokerFangDamage",
                 50,
                 "Damage of a single Evoker fang (50" +
                 " by default), to players AND to other enemies alike - one value covers both sides, exactly" +
                 " like PillagerDamage. Fangs never hit the Evoker itself or its own Vexes, so a high value" +
                 " still cannot be turned against its summoner.");
-            EvokerSummonCooldown = config.Bind("Evoker", "EvokerSummonCooldown",
+            EvokerSummonCooldown = config.Bind(SectionEvoker, "EvokerSummonCooldown",
                 20f,
                 "Seconds between Vex-summon casts, counted from the moment a cast succeeds" +
                 " (20 by default). This - not the cast" +
                 " animation - is what sets how often the Evoker acts.");
-            EvokerFangCooldown = config.Bind("Evoker", "EvokerFangCooldown", 5f,
+            EvokerFangCooldown = config.Bind(SectionEvoker, "EvokerFangCooldown", 5f,
                 "Seconds between fang-line casts, counted from the moment a cast succeeds" +
                 " (5 by default). Same note as" +
                 " EvokerSummonCooldown: the cooldown, not the windup, sets the attack rate.");
-            EvokerEngageRange = config.Bind("Evoker", "EvokerEngageRange", 10f,
+            EvokerEngageRange = config.Bind(SectionEvoker, "EvokerEngageRange", 10f,
                 "Distance in metres at which the Evoker stops holding back and starts attacking" +
                 " (10 by default). Its ring of fangs has inner/outer" +
                 " radii of its own; this value should stay large enough to cover the outer ring, or a player" +
                 " standing between the two is treated as out of range and never gets hit by it.");
 
             // Read as a probability. 1 is described as always dropping.
-            TotemDropChance = config.Bind("Evoker", "TotemDropChance",
+            TotemDropChance = config.Bind(SectionEvoker, "TotemDropChance",
                 0.2f,
                 "Chance of dropping a Totem of Undying when the Evoker dies" +
                 " (" + 0.2f.ToString("P0") + " by default;" +
                 " 1 = always). Keep this low while TotemRangeMultiplier is high: a totem is a" +
                 " high-value item and a generous drop rate combined with a large revive radius turns" +
                 " the Evoker into a money farm.");
-            TotemRangeMultiplier = config.Bind("Evoker", "TotemRangeMultiplier",
+            TotemRangeMultiplier = config.Bind(SectionEvoker, "TotemRangeMultiplier",
                 5f,
                 "Multiplier on the Totem of Undying's revive search radius" +
                 " (5 by default). Vanilla uses 3 m, or 6 m when" +
@@ -155,14 +155,14 @@ namespace Illagers
 
             // This Bind sits after the Evoker entries, but its section is "Vex", so the file
             // groups it under its own heading.
-            VexDamage = config.Bind("Vex", "VexDamage", 15,
+            VexDamage = config.Bind(SectionVex, "VexDamage", 15,
                 "— Vex settings —" +
                 " Damage of a single Vex slash (15 by default)." +
                 " Vexes have no HP option on purpose: their 15 HP is tied to" +
                 " their self-decay arithmetic (5 ticks of " +
                 "3 after a grace period), and that is what makes them" +
                 " expire on schedule instead of having to be force-killed.");
-            VexAttackCooldown = config.Bind("Vex", "VexAttackCooldown", 6f,
+            VexAttackCooldown = config.Bind(SectionVex, "VexAttackCooldown", 6f,
                 "Seconds between a Vex's sword swings (6" +
                 " by default). Careful: this is a LOWER BOUND, not the final gap. The real gap is" +
                 " max(this value, the length of the Vex's Attack animation), because a swing has to finish" +
@@ -179,8 +179,8 @@ namespace Illagers
             // C# % keeps the sign of the left operand, so a negative tier gives -1 or -2 here. The
             // next line wraps it into 0..2. For example, tier 4 gives 1 (2nd hit), tier -1 gives
             // -1 then 2 (3rd hit), and tier 3 restarts at the 1st hit.
-            int hitIndex = tier % 3;
-            if (hitIndex < 0) hitIndex += 3;
+            int hitIndex = tier % ComboTiers;
+            if (hitIndex < 0) hitIndex += ComboTiers;
             switch (hitIndex)
             {
                 case 0: return IntOr(VindicatorHit1Damage, 0);
@@ -290,7 +290,7 @@ namespace Illagers
             }
         }
 
-        private static void Strip(System.Collections.Generic.List<EnemySetup> pool)
+        private static void Strip(List<EnemySetup> pool)
         {
             if (pool == null) return;
             // Walks backwards because RemoveAt shifts every later element down one slot, so a

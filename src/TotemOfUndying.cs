@@ -24,11 +24,11 @@ namespace Illagers
 
         [Tooltip("检索半径相对原版基准的倍数（原版：普通 3 m / 全员倒地 6 m）。按半径放大，不按面积/体积换算。" +
                  "设为 1 可临时关掉扩范围。默认值来自配置项 TotemRangeMultiplier（cfg 里改）。")]
-        public float RangeMultiplier = Illagers.IllagerConfig.TotemRangeMultiplier.Value;
+        public float RangeMultiplier = IllagerConfig.TotemRangeMultiplier.Value;
 
         [Tooltip("复活充能时长（秒）。原版硬编码 5 s。\n" +
                  "有效下限 2.5 s —— 原版还要求尸体静止满 2.5 s 才结算复活，再低不会更快（低于下限会被钳住并告警）。")]
-        public float ReviveSeconds = 2.5f;
+        public float ReviveSeconds = EvokerTuning.TotemReviveSeconds;
 
         [Tooltip("暂时关闭原版「复活无人机」的全部音效（图腾复用了 ItemReviveItem）。\n" +
                  "将来要加回复活音效时：取消勾选本项，或直接删除本标记里的静音逻辑。")]

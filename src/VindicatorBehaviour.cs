@@ -237,7 +237,6 @@ namespace Illagers
             }
 
             _photonView = _enemy.PhotonView != null ? _enemy.PhotonView : GetComponent<PhotonView>();
-            if (_photonView == null && _enemy.PhotonView != null) _photonView = _enemy.PhotonView;
 
             // Walk speed is clamped to at least 0.1. Chase speed is walk × ChaseMultiplier,
             // applied exactly once. For example, 2.0 × 1.5 gives 3.0.
